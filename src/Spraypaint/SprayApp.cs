@@ -7,6 +7,8 @@ using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(Spraypaint.SpraypaintMod), "Spraypaint", "1.0.0", "TalnoLio")]
+
 namespace Spraypaint
 {
     public class SpraypaintMod : MelonMod
