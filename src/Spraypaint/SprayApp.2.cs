@@ -664,7 +664,7 @@ namespace Spraypaint
                 {
                     targetOrient = Quaternion.LookRotation(-hit.normal);
                 }
-                var rollOrientation = Quaternion.AxisAngle(Vector3.forward, this.sprayRoll);
+                var rollOrientation = Quaternion.AngleAxis(this.sprayRoll, Vector3.forward);
                 this.sprayOrient = Quaternion.Slerp(
                     this.sprayOrient,
                     targetOrient * rollOrientation,
