@@ -212,19 +212,6 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-        public static bool anyKey => s_down.Count > 0;
-        public static bool anyKeyDown
-        {
-            get
-            {
-                foreach (KeyCode key in s_down)
-                {
-                    if (!s_previous.Contains(key)) return true;
-                }
-                return false;
-            }
-        }
-
         public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
         public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 

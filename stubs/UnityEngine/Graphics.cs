@@ -37,7 +37,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
         public virtual bool isReadable => true;
         public virtual int mipmapCount => 1;
     }
@@ -137,22 +136,6 @@ namespace UnityEngine
             CheckRgba("SetPixels32");
             if (colors == null || colors.Length != width * height) throw new ArgumentException("SetPixels32 called with invalid number of pixels in the array");
             for (int i = 0; i < colors.Length; i++) WritePixel(i, colors[i]);
-        }
-
-        public Color[] GetPixels()
-        {
-            Color32[] p = GetPixels32();
-            var result = new Color[p.Length];
-            for (int i = 0; i < p.Length; i++) result[i] = p[i];
-            return result;
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            var p = new Color32[colors.Length];
-            for (int i = 0; i < p.Length; i++) p[i] = colors[i];
-            SetPixels32(p);
         }
 
         public Color GetPixel(int x, int y)
@@ -365,12 +348,6 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
-        public string[] shaderKeywords
-        {
-            get => new List<string>(m_keywords).ToArray();
-            set => m_keywords = new HashSet<string>(value ?? new string[0]);
-        }
-
         private void Set(string name, object value, Rendering.ShaderPropertyType type)
         {
             m_props[name] = value;
@@ -392,9 +369,6 @@ namespace UnityEngine
         public Color GetColor(string name) => m_props.TryGetValue(name, out object v) && v is Vector4 vec ? (Color)vec : Get(name, name == "_Color" ? Color.white : new Color(0f, 0f, 0f, 0f));
         public void SetVector(string name, Vector4 value) => Set(name, value, Rendering.ShaderPropertyType.Vector);
         public Vector4 GetVector(string name) => m_props.TryGetValue(name, out object v) && v is Color c ? (Vector4)c : Get(name, Vector4.zero);
-        public void SetTextureScale(string name, Vector2 value) { Vector4 st = GetST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
-        public void SetTextureOffset(string name, Vector2 value) { Vector4 st = GetST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
-        private Vector4 GetST(string name) => m_props.ContainsKey(name + "_ST") ? GetVector(name + "_ST") : new Vector4(1f, 1f, 0f, 0f);
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
@@ -448,7 +422,6 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
 
         public virtual Bounds bounds
         {
@@ -548,11 +521,8 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Color[] colors { get; set; } = new Color[0];
-        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Bounds bounds { get; set; }
         public int vertexCount => m_vertices.Length;
-
-        public void SetTriangles(int[] triangles, int submesh) => this.triangles = triangles;
 
         public void RecalculateBounds()
         {
@@ -582,10 +552,6 @@ namespace UnityEngine
             normals = n;
         }
 
-        public void RecalculateTangents()
-        {
-        }
-
         public void Clear()
         {
             m_vertices = new Vector3[0];
@@ -593,7 +559,6 @@ namespace UnityEngine
             uv = new Vector2[0];
             normals = new Vector3[0];
             colors = new Color[0];
-            tangents = new Vector4[0];
             bounds = new Bounds(Vector3.zero, Vector3.zero);
         }
 

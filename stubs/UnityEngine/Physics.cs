@@ -195,12 +195,8 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
 
         public float aspect => Screen.height == 0 ? 1f : (float)Screen.width / Screen.height;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
 
         // The first enabled camera on an active object tagged "MainCamera".
         public static Camera main
@@ -214,8 +210,6 @@ namespace UnityEngine
                 return null;
             }
         }
-
-        public static Camera current => main;
 
         public Ray ViewportPointToRay(Vector3 viewport)
         {
@@ -245,6 +239,5 @@ namespace UnityEngine
             return new Vector3((local.x / (z * tan * aspect) + 1f) * 0.5f, (local.y / (z * tan) + 1f) * 0.5f, local.z);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / Screen.width, position.y / Screen.height, position.z);
     }
 }
