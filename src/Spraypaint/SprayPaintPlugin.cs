@@ -317,6 +317,7 @@ namespace SprayPaint
                 // The atlas scan runs after the encoder is prewarmed, because the RGBA cleanup
                 // inside it only acts when Bc7fEncoder.Available is true.
                 QueueMissingAtlasBakes();
+                WarmAllGifAtlasesOnLoad();
                 SprayCacheIndex.CleanupMissingImages();
                 // These entries are not bound in Load. Each assignment is guarded against null, so
                 // it only takes effect if the entry has been bound before this point.
