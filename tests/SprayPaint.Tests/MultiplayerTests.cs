@@ -94,6 +94,7 @@ namespace SprayPaint.Tests
             return Regex.Matches(text, pattern).Count;
         }
 
+        /// <summary>Alice's spray appears on Bob at her spot with her image (Bob has it) at Bob's RemoteSizeMeters; Alice keeps one.</summary>
         [Fact]
         public void SprayAppearsOnTeammateWithItsImageAndReceivedSize()
         {
@@ -171,7 +172,7 @@ namespace SprayPaint.Tests
                 Assert.Matches("label [0-9,.-]+ \"Downloading...\"", Print(b, "screen"));
                 b.Send("wait 200");
                 Assert.Contains("(0 sprays)", Print(b, "scene"));
-                Assert.DoesNotContain("requested file", b.Output.Substring(0, b.Output.IndexOf("> RightArrow", StringComparison.Ordinal)));
+                Assert.DoesNotContain("requested file", b.Output.Substring(0, b.Output.LastIndexOf("> RightArrow", StringComparison.Ordinal)));
                 Assert.DoesNotContain("sending image", a.Output);
             }
         }
