@@ -34,6 +34,15 @@ namespace UnityEngine
                 LogException(e);
             }
 
+            // As Unity's player loop does, the frame's input events reach OnGUI before Update;
+            // only Layout and Repaint come after LateUpdate.
+            foreach (KeyCode key in Input.PressedThisFrame())
+            {
+                GuiPass(GuiBehaviours(), new Event(EventType.Layout, KeyCode.None), false);
+                GuiPass(GuiBehaviours(), new Event(EventType.KeyDown, key), false);
+            }
+            Event.current = null;
+
             List<MonoBehaviour> behaviours = LiveBehaviours();
             foreach (MonoBehaviour mb in behaviours)
             {
@@ -66,18 +75,20 @@ namespace UnityEngine
             return list;
         }
 
-        private static void RunGui()
+        private static List<MonoBehaviour> GuiBehaviours()
         {
             var guiBehaviours = new List<MonoBehaviour>();
             foreach (MonoBehaviour mb in LiveBehaviours())
             {
                 if (mb.HasMessage("OnGUI")) guiBehaviours.Add(mb);
             }
+            return guiBehaviours;
+        }
+
+        private static void RunGui()
+        {
+            List<MonoBehaviour> guiBehaviours = GuiBehaviours();
             GuiPass(guiBehaviours, new Event(EventType.Layout, KeyCode.None), false);
-            foreach (KeyCode key in Input.PressedThisFrame())
-            {
-                GuiPass(guiBehaviours, new Event(EventType.KeyDown, key), false);
-            }
             LastGui = GuiPass(guiBehaviours, new Event(EventType.Repaint, KeyCode.None), true);
             Event.current = null;
         }
