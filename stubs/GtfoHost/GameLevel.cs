@@ -1,4 +1,4 @@
-// Does the game's part for the host: the level with the local player, a wall, a floor, a terminal, an enemy, and an agent per lobby player.
+// Does the game's part for the host: the level with the local player, a wall, a floor, a door, a terminal, an enemy, and an agent per lobby player.
 using System.Collections.Generic;
 using Enemies;
 using LevelGeneration;
@@ -14,15 +14,18 @@ namespace GtfoHost
 
         private static readonly Dictionary<ulong, PlayerAgent> s_remoteAgents = new Dictionary<ulong, PlayerAgent>();
         private static FPSCamera s_camera;
+        private static GameObject s_door;
 
         /// <summary>
         /// The local player stands at the origin looking along +Z: the wall's face is 3 m ahead, the floor's
-        /// top at y = 0, the terminal ahead on the left (look -45 0) and the enemy ahead on the right (look 45 0).
+        /// top at y = 0, a door 1 m wide against the wall ahead on the right (look 34 0), the terminal ahead
+        /// on the left (look -45 0) and the enemy to the right (look 90 0), with nothing behind it in reach.
         /// </summary>
         internal static void Build()
         {
             GameObject floor = Box("Floor", new Vector3(0f, -0.05f, 0f), new Vector3(20f, 0.1f, 20f));
             GameObject wall = Box("Wall", new Vector3(0f, 1.5f, 3.1f), new Vector3(10f, 3f, 0.2f));
+            s_door = Box("Door", new Vector3(2f, 1.1f, 3f), new Vector3(1f, 2.2f, 0.1f));
 
             GameObject terminal = new GameObject("Terminal");
             terminal.AddComponent<LG_ComputerTerminal>();
@@ -32,7 +35,7 @@ namespace GtfoHost
 
             GameObject enemy = new GameObject("Enemy");
             enemy.AddComponent<EnemyAgent>();
-            enemy.transform.position = new Vector3(1.5f, 0f, 1.5f);
+            enemy.transform.position = new Vector3(2f, 0f, 0f);
             Box("Body", new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.6f)).transform.SetParent(enemy.transform, false);
 
             PlayerAgent local = Agent(SNet.LocalPlayer, Vector3.zero);
@@ -53,6 +56,14 @@ namespace GtfoHost
         internal static void Look(float yaw, float pitch)
         {
             s_camera.transform.rotation = Quaternion.Euler(pitch, yaw, 0f);
+        }
+
+        /// <summary>Does to the door what the game does: opening slides it 1 m along the wall, breaking destroys it.</summary>
+        internal static void Door(string action)
+        {
+            if (action == "open") s_door.transform.position += new Vector3(1f, 0f, 0f);
+            else if (action == "break") Object.Destroy(s_door);
+            else throw new System.ArgumentException("door open|break");
         }
 
         private static GameObject Box(string name, Vector3 position, Vector3 size)

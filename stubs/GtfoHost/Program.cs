@@ -107,6 +107,9 @@ namespace GtfoHost
                     case "look":
                         GameLevel.Look(Number(words[1]), Number(words[2]));
                         return true;
+                    case "door":
+                        GameLevel.Door(words[1]);
+                        return true;
                     case "state":
                         if (words.Length < 2)
                         {

@@ -152,6 +152,24 @@ namespace SprayPaint.Tests
         }
 
         [Fact]
+        public void RemoveMovingSurface_SprayGoesWithItsDoor()
+        {
+            // The door stands against the wall ahead on the right; opened, it slides 1 m further right.
+            const string script = "state InLevel\nwait 30\nlook 34 0\nwait 2\nhold H 2\nwait 5\nscene\ndoor open\nwait 2\nscene\n" +
+                "look 45 0\nwait 20\nhold H 2\nwait 5\nscene\ndoor break\nwait 2\nscene";
+            const string paint = "ImageFile = wide.png\nSize = 0.5\nAvoidOverlap = false";
+            Task<string> kept = Task.Run(() => Run(Game(paint + "\nRemoveMovingSurface = false", "wide.png"), script));
+            string log = Run(Game(paint, "wide.png"), script);
+
+            Assert.Equal(2, Regex.Matches(log, "hit collider=Door").Count);
+            Assert.Equal(new[] { 1, 0, 1, 0 }, Scenes(log).Select(s => s.Length));
+            Assert.Contains("spray removed: surface moved", log);
+            Assert.Contains("spray removed: surface gone", log);
+            Assert.Equal(new[] { 1, 1, 2, 2 }, Scenes(kept.Result).Select(s => s.Length));
+            Assert.DoesNotContain("spray removed", kept.Result);
+        }
+
+        [Fact]
         public void Menu_ShowsPreviewsRemakesTexturesAndRefreshesBackFaces()
         {
             string game = Game("ImageFile = wide.png\nMaxTextureSize = 32", "wide.png", "tall.jpg", "anim.gif");
@@ -231,16 +249,17 @@ namespace SprayPaint.Tests
         {
             Task<string> noImage = Task.Run(() => Run(Game("ImageFile = "), "state InLevel\nwait 5\nhold H 2\nwait 5\nscene"));
             Task<string> broken = Task.Run(() => Run(Game("ImageFile = broken.png", "broken.png"), "state InLevel\nwait 10\nhold H 2\nwait 30\nscene"));
-            // The terminal blocks the spray; the ray walks through the enemy to the wall behind it.
-            string log = Run(Game("ImageFile = wide.png", "wide.png"), "state InLevel\nwait 30\nlook -45 0\nwait 2\nhold H 2\nwait 25\nlook 45 0\nwait 2\nhold H 2\nwait 25\nscene");
+            // The terminal blocks the spray; the ray walks through the enemy and finds nothing within reach.
+            string log = Run(Game("ImageFile = wide.png", "wide.png"), "state InLevel\nwait 30\nlook -45 0\nwait 2\nhold H 2\nwait 25\nlook 90 0\nwait 2\nhold H 2\nwait 25\nscene");
 
             Assert.Contains("spray blocked: no image selected", noImage.Result);
             Assert.Empty(Scenes(noImage.Result).Single());
             Assert.Contains("image could not be loaded: broken.png", broken.Result);
             Assert.Empty(Scenes(broken.Result).Single());
             Assert.Contains("hit terminal, blocked", log);
-            Assert.DoesNotContain("hit collider=Body", log);
-            Assert.Contains("pos=(3.00, 1.60, 2.98)", Scenes(log).Single().Single());
+            Assert.Contains("no paint hit", log);
+            Assert.DoesNotContain("hit collider=", log);
+            Assert.Empty(Scenes(log).Single());
         }
 
         [Fact]
