@@ -19,7 +19,7 @@ namespace SprayPaint;
 /// </summary>
 internal static class SprayDecalFactory
 {
-    internal enum SprayImageFormat { Unknown, Png, Jpeg, Gif, Bmp, Tga, Webp }
+    internal enum SprayImageFormat { Unknown, Png, Jpeg, Gif }
 
     /// <summary>
     /// One placed spray. Sender 0 is local; Source is the surface it was sprayed on (local only).
@@ -200,15 +200,14 @@ internal static class SprayDecalFactory
     // ---------------------------------------------------------------------
 
     /// <summary>
-    /// Sniffs the first bytes, so a .jfif is JPEG and a text file named .png is Unknown. TGA has no
-    /// signature and is known by its extension only.
+    /// Sniffs the first bytes, so a .jfif is JPEG and a text file named .png is Unknown.
     /// </summary>
     internal static SprayImageFormat DetectImageFormat(string path)
     {
         try
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return SprayImageFormat.Unknown;
-            byte[] head = new byte[12];
+            byte[] head = new byte[8];
             int read;
             using (FileStream fs = File.OpenRead(path))
             {
@@ -217,10 +216,6 @@ internal static class SprayDecalFactory
             if (read >= 8 && head[0] == 0x89 && head[1] == 0x50 && head[2] == 0x4E && head[3] == 0x47) return SprayImageFormat.Png;
             if (read >= 3 && head[0] == 0xFF && head[1] == 0xD8 && head[2] == 0xFF) return SprayImageFormat.Jpeg;
             if (read >= 6 && head[0] == 'G' && head[1] == 'I' && head[2] == 'F' && head[3] == '8') return SprayImageFormat.Gif;
-            if (read >= 12 && head[0] == 'R' && head[1] == 'I' && head[2] == 'F' && head[3] == 'F'
-                && head[8] == 'W' && head[9] == 'E' && head[10] == 'B' && head[11] == 'P') return SprayImageFormat.Webp;
-            if (read >= 2 && head[0] == 'B' && head[1] == 'M') return SprayImageFormat.Bmp;
-            if (string.Equals(Path.GetExtension(path), ".tga", StringComparison.OrdinalIgnoreCase)) return SprayImageFormat.Tga;
         }
         catch { }
         return SprayImageFormat.Unknown;
@@ -481,14 +476,15 @@ internal static class SprayDecalFactory
                 d.Animator = root.AddComponent<SprayGifAnimator>();
                 d.Animator.TargetRenderer = d.Front;
                 d.Animator.TargetRenderer2 = d.Back;
-                GifFrame[] frames = FramesFor(name);
+                GifFrame[] frames = GetGifFramesForAnimator(name);
                 if (frames != null && frames.Length > 0)
                 {
                     InstallGifFrames(d, frames);
                 }
                 else
                 {
-                    // The animator polls GetGifFramesForAnimator by this name until frames exist.
+                    // The decal stays hidden, and the animator polls GetGifFramesForAnimator by this
+                    // name, until frames exist.
                     d.GifPending = true;
                     d.Animator.Image = name;
                 }
@@ -660,7 +656,7 @@ internal static class SprayDecalFactory
         try
         {
             if (d.Root == null) return;
-            bool show = !d.Hidden && !d.Culled && !d.WaitingTexture;
+            bool show = !d.Hidden && !d.Culled && !d.WaitingTexture && !d.GifPending;
             if (d.Front != null) d.Front.enabled = show;
             if (d.Back != null) d.Back.enabled = show && WantsBackFace(d);
             if (d.Animator != null) d.Animator.enabled = !d.Frozen;
@@ -864,9 +860,9 @@ internal static class SprayDecalFactory
     }
 
     /// <summary>
-    /// Lifetime (RemoteLifetime for remote decals when that is bound and set), decals destroyed
-    /// from outside (a scene load), decals still waiting for an image that is gone or failed to
-    /// load, and a lowered MaxDecals.
+    /// Lifetime (RemoteLifetime for remote decals when that is bound and set) and decals destroyed
+    /// from outside (a scene load); twice a second, decals still waiting for an image that is gone
+    /// or failed to load, and a lowered MaxDecals.
     /// </summary>
     internal static void UpdateLifetimes()
     {
@@ -889,7 +885,7 @@ internal static class SprayDecalFactory
                 s_decals.RemoveAt(i);
                 DestroyDecal(d);
             }
-            EnforceLimits();
+            if (checkWaiting) EnforceLimits();
         }
         catch { }
     }
@@ -919,7 +915,7 @@ internal static class SprayDecalFactory
                 if (d.Root == null) continue;
                 if (d.GifPending)
                 {
-                    GifFrame[] frames = FramesFor(d.Image);
+                    GifFrame[] frames = GetGifFramesForAnimator(d.Image);
                     if (frames != null && frames.Length > 0) InstallGifFrames(d, frames);
                 }
                 float distance = Vector3.Distance(viewerPosition, d.Position);
@@ -1085,6 +1081,7 @@ internal static class SprayDecalFactory
             d.Animator.Image = null;
         }
         ApplyScale(d);
+        ApplyRenderers(d);
     }
 
     internal static bool IsGifReady(string image)
@@ -1890,11 +1887,6 @@ internal static class SprayDecalFactory
         try
         {
             if (string.IsNullOrEmpty(fullPath) || !File.Exists(fullPath)) return;
-            if (IsGifImage(fullPath))
-            {
-                GifDecoder.BeginPreviewAsync(fullPath);
-                return;
-            }
             key = Path.GetFullPath(fullPath);
             if (s_previews.ContainsKey(key) || s_previewFailed.Contains(key)) return;
             if (!SprayPaintState.PreviewJobs.TryAdd(key, 0)) return;
