@@ -69,14 +69,14 @@ namespace SprayPaint.Tests
                 host.Send("state InLevel");
                 host.WaitFor(@"atlas ready anim\.gif 16x48 fmt=3$");
                 host.WaitFor(@"gif atlas loaded anim\.gif frames=3 size=16x48 fmt=BC7$");
-                log = host.RunToEnd("hold H 2\nwait 20\nscene\nwait 13\nscene\nwait 13\nscene");
+                log = host.RunToEnd("hold H 2\nwait 20\nscene\n" + string.Concat(Enumerable.Repeat("wait 2\nscene\n", 11)));
             }
 
             // Three 16x16 frames in one column, 16 bytes a 4x4 block after the header and frame records.
             Assert.Equal(new[] { 16, 48, 3, 3 }, Header(Atlas(game, "anim.gif")));
             Assert.Equal(44 + 3 * 20 + 4 * 12 * 16, new FileInfo(Atlas(game, "anim.gif")).Length);
             string[] sprays = SceneSprays(log);
-            Assert.Equal(3, sprays.Length);
+            Assert.Equal(12, sprays.Length);
             Assert.All(sprays, s => Assert.Matches(@"texture=16x48 BC7 front=on back=on gif=\d/3$", s));
             Assert.True(sprays.Select(s => s.Substring(s.Length - 3)).Distinct().Count() >= 2, log);
         }

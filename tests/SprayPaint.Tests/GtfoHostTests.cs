@@ -74,7 +74,7 @@ namespace SprayPaint.Tests
         /// <summary>
         /// F7 opens the panel with its tabs and rows; Down/Right step the size and save it; Up from the first
         /// row focuses the tabs and Right moves to the Color tab; Y opens the palette, Escape backs out to the
-        /// panel and F7 closes it.
+        /// panel and F7 closes it. A first start with no legacy folder still makes Sprays/Received.
         /// </summary>
         [Fact]
         public void MenuNavigatesChangesAndCloses()
@@ -85,6 +85,7 @@ namespace SprayPaint.Tests
                 "DownArrow\nDownArrow\nY\nscreen\nEscape\nscreen\nF7\nscreen", "--game", game);
             string[] screens = Screens(log);
             Assert.Equal(6, screens.Length);
+            Assert.True(Directory.Exists(Path.Combine(game, "BepInEx", "plugins", "SprayPaint", "Sprays", "Received")));
             Assert.Contains("\"SprayPaint  (ESC close)\"", screens[0]);
             foreach (string tab in new[] { "Image", "Color", "Look", "Behavior", "Network", "Action", "Presets" })
                 Assert.Contains("\"" + tab + "\"", screens[0]);

@@ -64,7 +64,7 @@ namespace SprayPaint.Tests
         public void SprayImage_PlacesTheProcessedImageOnWallAndFloor()
         {
             string game = Game("ImageFile = wide.png\nSize = 1\nOffset = 0.05\nMaxTextureSize = 32\nStaticBrightness = 0.5\nStaticOpacity = 0.6\nAvoidOverlap = false", "wide.png");
-            string log = Run(game, "state InLevel\nwait 30\nhold H 40\nwait 70\nscene\nlook 0 60\nwait 2\nhold H 2\nwait 10\nscene");
+            string log = Run(game, "state InLevel\nwait 30\nhold H 40\nwait 70\nscene\nlook 30 60\nwait 2\nhold H 2\nwait 10\nscene");
             List<string[]> scenes = Scenes(log);
 
             // Holding H repeats at the interval; each mark faces out of the wall 5 cm in front of it,
@@ -77,7 +77,7 @@ namespace SprayPaint.Tests
             // On the floor the image's top points along the view, and the floor is one-sided.
             string floor = scenes[1].Last();
             Assert.Matches(@"normal=\(-?0\.00, 1\.00, -?0\.00\) .* back=off", floor);
-            Assert.Matches(@"up=-?0\.00,-?0\.00,1\.00 color=FFFFFF99 count=" + scenes[1].Length + "$", Placed(log).Last());
+            Assert.Matches(@"up=0\.50,-?0\.00,0\.87 color=FFFFFF99 count=" + scenes[1].Length + "$", Placed(log).Last());
 
             // The processed pixels (cached on disk): halved brightness, and flipped, so the blue right
             // half of the file comes first in each row.
@@ -99,7 +99,14 @@ namespace SprayPaint.Tests
         public void SprayGif_BakesItsAtlasAndAnimates()
         {
             string game = Game("ImageFile = anim.gif", "anim.gif");
-            string log = Run(game, "state InLevel\nwait 60\nhold H 2\nwait 20\nscene\nwait 13\nscene\nwait 13\nscene");
+            string log;
+            using (HostProcess host = new HostProcess(Host, "--game", game))
+            {
+                host.Send("state InLevel");
+                host.WaitFor(@"gif atlas loaded anim\.gif frames=3");
+                // A scene every 2 frames sees every step of the 3-frame loop, however slow the frames run.
+                log = host.RunToEnd("hold H 2\nwait 20\nscene\n" + string.Concat(Enumerable.Repeat("wait 2\nscene\n", 11)));
+            }
 
             Assert.True(File.Exists(Path.Combine(Sprays(game), ".gifatlas", "anim.gif.gifatlas")), log);
             List<string> frames = new List<string>();
