@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
+using static SprayPaint.Tests.GtfoGame;
 
 namespace SprayPaint.Tests
 {
@@ -14,16 +15,6 @@ namespace SprayPaint.Tests
     public class Bc7Tests
     {
         private const string Host = "GtfoHost";
-
-        private static string Sprays(string game)
-        {
-            return Path.Combine(game, "BepInEx", "plugins", "SprayPaint", "Sprays");
-        }
-
-        private static string Config(string game)
-        {
-            return Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg");
-        }
 
         private static string Atlas(string game, string gif)
         {
@@ -36,7 +27,7 @@ namespace SprayPaint.Tests
             Directory.CreateDirectory(Sprays(game));
             Directory.CreateDirectory(Path.GetDirectoryName(Config(game)));
             foreach (string image in images)
-                File.Copy(Path.Combine(HostProcess.RepoRoot(), "tests", "SprayPaint.Tests", "data", image), Path.Combine(Sprays(game), image));
+                File.Copy(Data(image), Path.Combine(Sprays(game), image));
             File.WriteAllText(Config(game), "[Paint]\n" + paint + "\n");
             return game;
         }

@@ -4,17 +4,13 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static SprayPaint.Tests.GtfoGame;
 
 namespace SprayPaint.Tests
 {
     /// <summary>The BepInEx plugin's start on stubs/GtfoHost (issue 3): load with its config, and the F7 menu.</summary>
     public class GtfoHostTests
     {
-        private static string Config(string game)
-        {
-            return Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg");
-        }
-
         private static string[] Screens(string log)
         {
             return Regex.Matches(log, @"--- screen \(frame \d+, \d+ items\) ---\r?\n(.*?)--- end screen ---", RegexOptions.Singleline)
@@ -85,7 +81,7 @@ namespace SprayPaint.Tests
                 "DownArrow\nDownArrow\nY\nscreen\nEscape\nscreen\nF7\nscreen", "--game", game);
             string[] screens = Screens(log);
             Assert.Equal(6, screens.Length);
-            Assert.True(Directory.Exists(Path.Combine(game, "BepInEx", "plugins", "SprayPaint", "Sprays", "Received")));
+            Assert.True(Directory.Exists(Path.Combine(Sprays(game), "Received")));
             Assert.Contains("\"SprayPaint  (ESC close)\"", screens[0]);
             foreach (string tab in new[] { "Image", "Color", "Look", "Behavior", "Network", "Action", "Presets" })
                 Assert.Contains("\"" + tab + "\"", screens[0]);

@@ -109,4 +109,23 @@ namespace SprayPaint.Tests
             return dir;
         }
     }
+
+    /// <summary>Where stubs/GtfoHost keeps a game folder's files, and the tests' data.</summary>
+    public static class GtfoGame
+    {
+        public static string Data(string name)
+        {
+            return Path.Combine(HostProcess.RepoRoot(), "tests", "SprayPaint.Tests", "data", name);
+        }
+
+        public static string Sprays(string game)
+        {
+            return Path.Combine(game, "BepInEx", "plugins", "SprayPaint", "Sprays");
+        }
+
+        public static string Config(string game)
+        {
+            return Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg");
+        }
+    }
 }

@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
+using static SprayPaint.Tests.GtfoGame;
 
 namespace SprayPaint.Tests
 {
@@ -19,16 +20,6 @@ namespace SprayPaint.Tests
     public class MultiplayerTests
     {
         private const string Common = "[Paint]\nDebugLog = true\nStaticUseBC7 = false\nAtlasUseBC7 = false\n[Network]\nEnabled = true\nMultiplayerEnabled = true\n";
-
-        private static string Data(string name)
-        {
-            return Path.Combine(HostProcess.RepoRoot(), "tests", "SprayPaint.Tests", "data", name);
-        }
-
-        private static string Sprays(string game)
-        {
-            return Path.Combine(game, "BepInEx", "plugins", "SprayPaint", "Sprays");
-        }
 
         private static int FreePort()
         {
@@ -50,7 +41,7 @@ namespace SprayPaint.Tests
                 string[] pair = image.Split('=');
                 File.Copy(Data(pair[pair.Length - 1]), Path.Combine(Sprays(game), pair[0]));
             }
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg"), Common + cfg + "\n");
+            File.WriteAllText(Config(game), Common + cfg + "\n");
             return game;
         }
 
@@ -193,10 +184,10 @@ namespace SprayPaint.Tests
                 b.Send("Y");
                 Assert.Contains("\"> Alice   HIDDEN\"", Print(b, "screen"));
                 Assert.Contains("front=off back=off", Print(b, "scene"));
-                Assert.Contains("HiddenRemotePlayers = 1001\n", File.ReadAllText(Path.Combine(gameB, "BepInEx", "config", "SprayPaint.cfg")));
+                Assert.Contains("HiddenRemotePlayers = 1001\n", File.ReadAllText(Config(gameB)));
                 b.Send("Y");
                 Assert.Contains("front=on back=on", Print(b, "scene"));
-                Assert.Contains("HiddenRemotePlayers = \n", File.ReadAllText(Path.Combine(gameB, "BepInEx", "config", "SprayPaint.cfg")));
+                Assert.Contains("HiddenRemotePlayers = \n", File.ReadAllText(Config(gameB)));
             }
         }
 
@@ -227,7 +218,7 @@ namespace SprayPaint.Tests
 
                 b.Send("B");
                 b.WaitFor(@"sound \S+ volume 0\.5 on SprayPaintSound");
-                Assert.Contains("MultiplayerEnabled = false", File.ReadAllText(Path.Combine(gameB, "BepInEx", "config", "SprayPaint.cfg")));
+                Assert.Contains("MultiplayerEnabled = false", File.ReadAllText(Config(gameB)));
                 a.Send("look -20 0\nhold H 2");
                 a.WaitFor(@"count=3");
                 b.Send("look 20 0\nhold H 2");

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
+using static SprayPaint.Tests.GtfoGame;
 
 namespace SprayPaint.Tests
 {
@@ -17,16 +18,6 @@ namespace SprayPaint.Tests
     {
         private const string Host = "GtfoHost";
 
-        private static string Data(string name)
-        {
-            return Path.Combine(HostProcess.RepoRoot(), "tests", "SprayPaint.Tests", "data", name);
-        }
-
-        private static string Sprays(string game)
-        {
-            return Path.Combine(game, "BepInEx", "plugins", "SprayPaint", "Sprays");
-        }
-
         /// <summary>
         /// A game folder with the images in Sprays/ and a .cfg; BC7 is off so the textures stay RGBA.
         /// </summary>
@@ -36,7 +27,7 @@ namespace SprayPaint.Tests
             Directory.CreateDirectory(Sprays(game));
             Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
             foreach (string image in images) File.Copy(Data(image), Path.Combine(Sprays(game), image));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg"),
+            File.WriteAllText(Config(game),
                 "[Paint]\nDebugLog = true\nStaticUseBC7 = false\nAtlasUseBC7 = false\n" + paint + "\n");
             return game;
         }
@@ -201,7 +192,7 @@ namespace SprayPaint.Tests
             Assert.Contains("24x48 RGBA32 \"SprayPreview_tall.jpg\"", log);
             Assert.Contains("64x32 RGBA32 \"SprayPreview_wide.png\"", log);
             Assert.Contains("16x16 RGBA32 \"SprayGifPreview\"", log);
-            Assert.Contains("ImageFile = tall.jpg", File.ReadAllText(Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg")));
+            Assert.Contains("ImageFile = tall.jpg", File.ReadAllText(Config(game)));
         }
 
         [Fact]
@@ -220,7 +211,7 @@ namespace SprayPaint.Tests
             Assert.DoesNotContain("texture ready", second);
 
             // A cache made with other settings is not used, and goes with its image.
-            string cfg = Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg");
+            string cfg = Config(game);
             File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("MaxTextureSize = 0", "MaxTextureSize = 32"));
             using (HostProcess host = new HostProcess(Host, "--game", game))
             {

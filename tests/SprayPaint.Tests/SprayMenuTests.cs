@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static SprayPaint.Tests.GtfoGame;
 
 namespace SprayPaint.Tests
 {
@@ -11,14 +12,9 @@ namespace SprayPaint.Tests
     /// </summary>
     public class SprayMenuTests
     {
-        private static string Sprays(string game)
-        {
-            return Path.Combine(game, "BepInEx", "plugins", "SprayPaint", "Sprays");
-        }
-
         private static string Cfg(string game)
         {
-            return File.ReadAllText(Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg"));
+            return File.ReadAllText(Config(game));
         }
 
         /// <summary>A game folder with wide.png in Sprays/ and a .cfg (BC7 off, so textures stay RGBA).</summary>
@@ -27,8 +23,8 @@ namespace SprayPaint.Tests
             string game = HostProcess.TempDir();
             Directory.CreateDirectory(Path.Combine(Sprays(game), "Received"));
             Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.Copy(Path.Combine(HostProcess.RepoRoot(), "tests", "SprayPaint.Tests", "data", "wide.png"), Path.Combine(Sprays(game), "wide.png"));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg"),
+            File.Copy(Data("wide.png"), Path.Combine(Sprays(game), "wide.png"));
+            File.WriteAllText(Config(game),
                 "[Paint]\nDebugLog = true\nStaticUseBC7 = false\nAvoidOverlap = false\nImageFile = wide.png\n" + cfg + "\n");
             return game;
         }
@@ -59,7 +55,7 @@ namespace SprayPaint.Tests
         {
             string game = Game("PureColorBrightness = 1");
             string received = Path.Combine(Sprays(game), "Received");
-            File.Copy(Path.Combine(HostProcess.RepoRoot(), "tests", "SprayPaint.Tests", "data", "tall.jpg"), Path.Combine(received, "tall.jpg"));
+            File.Copy(Data("tall.jpg"), Path.Combine(received, "tall.jpg"));
             File.WriteAllText(Path.Combine(received, "tall.jpg.source.txt"), "Alice");
             string log = Run(game, "state_InLevel F7 ~ DownArrow DownArrow DownArrow Y wait_30 screen RightArrow Y wait_20 Escape " +
                 "hold_H_2 wait_25 F7 ~ UpArrow UpArrow UpArrow UpArrow RightArrow DownArrow Y DownArrow Y ~ screen DownArrow RightArrow Y Escape hold_H_2 wait_25");
