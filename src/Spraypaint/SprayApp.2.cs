@@ -920,17 +920,6 @@ namespace Spraypaint
                 }
                 selectedGO = null;
             }
-
-            // middle mouse or delete to remove
-            if (selectedGO)
-            {
-                if (Input.GetMouseButtonDown(2) || Input.GetKeyDown(KeyCode.Delete))
-                {
-                    PlaySound(acRemove, goSprayPreview, 1.0f);
-                    sprayList.Remove(selectedGO);
-                    GameObject.Destroy(selectedGO);
-                }
-            }
         }
 
         public void Update()

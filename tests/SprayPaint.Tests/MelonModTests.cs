@@ -160,7 +160,8 @@ namespace SprayPaint.Tests
             Assert.DoesNotContain("material=a.png", Assert.Single(Sprays(aimed)));
             string removed = LastDump(log.Substring(0, log.IndexOf("> back escape", StringComparison.Ordinal)));
             Assert.Empty(Sprays(removed));
-            Assert.Matches(@"sound remove volume 1 on DecalProjector-", log);
+            // One remove sound a removal: the click in removal, Delete in placement.
+            Assert.Equal(2, Regex.Matches(log, @"sound remove volume 1 on DecalProjector-").Count);
 
             Assert.Equal(2, Regex.Matches(log, "sound spray volume").Count);
             Assert.Empty(Sprays(LastDump(log)));
