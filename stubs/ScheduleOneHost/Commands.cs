@@ -1,4 +1,4 @@
-// Stand-in for the player's hands: the typed commands of the Schedule I host, and its dump of the scene.
+// Stand-in for the player's hands: the typed commands of this host, and its dump of the scene.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

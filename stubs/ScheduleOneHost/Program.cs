@@ -1,4 +1,4 @@
-// Stand-in host for Schedule I with MelonLoader: loads the mod, builds the game's objects, runs frames and typed commands.
+// Stand-in host for the game (Il2CppScheduleOne) with MelonLoader: loads the mod, builds the game's objects, runs frames and typed commands.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
