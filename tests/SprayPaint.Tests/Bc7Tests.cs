@@ -23,13 +23,7 @@ namespace SprayPaint.Tests
 
         private static string Game(string paint, params string[] images)
         {
-            string game = HostProcess.TempDir();
-            Directory.CreateDirectory(Sprays(game));
-            Directory.CreateDirectory(Path.GetDirectoryName(Config(game)));
-            foreach (string image in images)
-                File.Copy(Data(image), Path.Combine(Sprays(game), image));
-            File.WriteAllText(Config(game), "[Paint]\n" + paint + "\n");
-            return game;
+            return GtfoGame.Game("[Paint]\n" + paint, images);
         }
 
         private static void SetConfig(string game, string key, string value)

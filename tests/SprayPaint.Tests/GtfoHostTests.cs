@@ -11,12 +11,6 @@ namespace SprayPaint.Tests
     /// <summary>The BepInEx plugin's start on stubs/GtfoHost (issue 3): load with its config, and the F7 menu.</summary>
     public class GtfoHostTests
     {
-        private static string[] Screens(string log)
-        {
-            return Regex.Matches(log, @"--- screen \(frame \d+, \d+ items\) ---\r?\n(.*?)--- end screen ---", RegexOptions.Singleline)
-                .Select(m => m.Groups[1].Value).ToArray();
-        }
-
         private static void Write(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));

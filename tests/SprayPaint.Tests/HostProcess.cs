@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -126,6 +127,28 @@ namespace SprayPaint.Tests
         public static string Config(string game)
         {
             return Path.Combine(game, "BepInEx", "config", "SprayPaint.cfg");
+        }
+
+        /// <summary>A game folder with the images (name, or name=data file) in Sprays/ and the .cfg text.</summary>
+        public static string Game(string cfg, params string[] images)
+        {
+            string game = HostProcess.TempDir();
+            Directory.CreateDirectory(Path.Combine(Sprays(game), "Received"));
+            Directory.CreateDirectory(Path.GetDirectoryName(Config(game)));
+            foreach (string image in images)
+            {
+                string[] pair = image.Split('=');
+                File.Copy(Data(pair[pair.Length - 1]), Path.Combine(Sprays(game), pair[0]));
+            }
+            File.WriteAllText(Config(game), cfg + "\n");
+            return game;
+        }
+
+        /// <summary>What each `screen` command printed, in order.</summary>
+        public static string[] Screens(string log)
+        {
+            return Regex.Matches(log, @"--- screen \(frame \d+, \d+ items\) ---\r?\n(.*?)--- end screen ---", RegexOptions.Singleline)
+                .Select(m => m.Groups[1].Value).ToArray();
         }
     }
 }

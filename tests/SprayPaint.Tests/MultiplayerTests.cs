@@ -30,19 +30,9 @@ namespace SprayPaint.Tests
             return port;
         }
 
-        /// <summary>A game folder with the images (name or name=data file) in Sprays/ and a .cfg.</summary>
         private static string Game(string cfg, params string[] images)
         {
-            string game = HostProcess.TempDir();
-            Directory.CreateDirectory(Sprays(game));
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            foreach (string image in images)
-            {
-                string[] pair = image.Split('=');
-                File.Copy(Data(pair[pair.Length - 1]), Path.Combine(Sprays(game), pair[0]));
-            }
-            File.WriteAllText(Config(game), Common + cfg + "\n");
-            return game;
+            return GtfoGame.Game(Common + cfg, images);
         }
 
         private static HostProcess Host(string game, ulong lookup, string name, int port, string peers, bool master = false)

@@ -23,13 +23,7 @@ namespace SprayPaint.Tests
         /// </summary>
         private static string Game(string paint, params string[] images)
         {
-            string game = HostProcess.TempDir();
-            Directory.CreateDirectory(Sprays(game));
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            foreach (string image in images) File.Copy(Data(image), Path.Combine(Sprays(game), image));
-            File.WriteAllText(Config(game),
-                "[Paint]\nDebugLog = true\nStaticUseBC7 = false\nAtlasUseBC7 = false\n" + paint + "\n");
-            return game;
+            return GtfoGame.Game("[Paint]\nDebugLog = true\nStaticUseBC7 = false\nAtlasUseBC7 = false\n" + paint, images);
         }
 
         private static string Run(string game, string script)

@@ -20,25 +20,13 @@ namespace SprayPaint.Tests
         /// <summary>A game folder with wide.png in Sprays/ and a .cfg (BC7 off, so textures stay RGBA).</summary>
         private static string Game(string cfg)
         {
-            string game = HostProcess.TempDir();
-            Directory.CreateDirectory(Path.Combine(Sprays(game), "Received"));
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.Copy(Data("wide.png"), Path.Combine(Sprays(game), "wide.png"));
-            File.WriteAllText(Config(game),
-                "[Paint]\nDebugLog = true\nStaticUseBC7 = false\nAvoidOverlap = false\nImageFile = wide.png\n" + cfg + "\n");
-            return game;
+            return GtfoGame.Game("[Paint]\nDebugLog = true\nStaticUseBC7 = false\nAvoidOverlap = false\nImageFile = wide.png\n" + cfg, "wide.png");
         }
 
         /// <summary>Runs the host; words of the script are commands, "~" stands for "wait 3".</summary>
         private static string Run(string game, string script)
         {
             return HostProcess.Run("GtfoHost", string.Join("\n", script.Split(' ').Select(w => w == "~" ? "wait 3" : w.Replace('_', ' '))), "--game", game);
-        }
-
-        private static string[] Screens(string log)
-        {
-            return Regex.Matches(log, @"--- screen \(frame \d+, \d+ items\) ---\r?\n(.*?)--- end screen ---", RegexOptions.Singleline)
-                .Select(m => m.Groups[1].Value).ToArray();
         }
 
         private static string[] Placed(string log)
