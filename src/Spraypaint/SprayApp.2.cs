@@ -176,7 +176,7 @@ namespace Spraypaint
             }
 
             container.FindChild("Scroll View").DetachChildren();
-            GameObject.Destroy(container.FindChild("Scroll View"));
+            GameObject.Destroy(container.FindChild("Scroll View").gameObject);
             GameObject.Destroy(container.FindChild("Details").gameObject);
 
             GameObject background = container.FindChild("Background").gameObject;

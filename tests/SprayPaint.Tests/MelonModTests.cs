@@ -85,6 +85,9 @@ namespace SprayPaint.Tests
             Assert.DoesNotContain("SpraysApp", menu);
             Assert.Equal(2, Regex.Matches(log, "Creating SprayApp").Count);
             Assert.Contains("SprayThumb_b.png_BG button", LastDump(log));
+            Assert.DoesNotContain("Can't destroy Transform", log);
+            string app = LastDump(log).Substring(LastDump(log).IndexOf("\n      SpraysApp\n", StringComparison.Ordinal));
+            Assert.Single(Regex.Matches(app, @"\n {10}Scroll View\n"));
         }
 
         [Fact]
