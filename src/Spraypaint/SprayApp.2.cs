@@ -463,6 +463,7 @@ namespace Spraypaint
 
                 var decal = goProjector.AddComponent<DecalProjector>();
                 decal.size = scale;
+                decal.m_UVScale = new Vector2((data.mirror ? -1f : 1f), 1f);
 
                 foreach (var material in sprayMaterials)
                 {

@@ -205,6 +205,8 @@ namespace SprayPaint.Tests
                 click SprayThumb_b.png_BG
                 look 15 10
                 wait 3
+                E
+                wait 2
                 Mouse0
                 wait 2
                 phone close
@@ -221,9 +223,11 @@ namespace SprayPaint.Tests
             Assert.Contains("\"sprayName\":\"b.png\"", json);
             Assert.Contains("Loaded 2 sprays.", log);
             string saved = LastDump(log.Substring(0, log.IndexOf("> save", StringComparison.Ordinal)));
-            string[] before = Sprays(saved).Select(l => Regex.Replace(l, @" uv=.*|^\S*", "")).OrderBy(l => l).ToArray();
-            string[] after = Sprays(LastDump(log)).Select(l => Regex.Replace(l, @" uv=.*|^\S*", "")).OrderBy(l => l).ToArray();
+            string[] before = Sprays(saved).Select(l => Regex.Replace(l, @"^\S*", "")).OrderBy(l => l).ToArray();
+            string[] after = Sprays(LastDump(log)).Select(l => Regex.Replace(l, @"^\S*", "")).OrderBy(l => l).ToArray();
             Assert.Equal(new[] { "a.png", "b.png" }, before.Select(l => Regex.Match(l, "material=(\\S*)").Groups[1].Value).ToArray());
+            // a.png was sprayed mirrored, b.png not.
+            Assert.Equal(new[] { "(-1.000, 1.000)", "(1.000, 1.000)" }, before.Select(l => Regex.Match(l, @"uv=(\S* \S*)").Groups[1].Value).ToArray());
             Assert.Equal(before, after);
         }
 
