@@ -84,9 +84,10 @@ namespace SprayPaint.Tests
             string menu = LastDump(log.Substring(0, log.LastIndexOf("> scene Main", StringComparison.Ordinal)));
             Assert.DoesNotContain("SpraysApp", menu);
             Assert.Equal(2, Regex.Matches(log, "Creating SprayApp").Count);
-            Assert.Contains("SprayThumb_b.png_BG button", LastDump(log));
+            string last = LastDump(log);
+            Assert.Contains("SprayThumb_b.png_BG button", last);
             Assert.DoesNotContain("Can't destroy Transform", log);
-            string app = LastDump(log).Substring(LastDump(log).IndexOf("\n      SpraysApp\n", StringComparison.Ordinal));
+            string app = last.Substring(last.IndexOf("\n      SpraysApp\n", StringComparison.Ordinal));
             Assert.Single(Regex.Matches(app, @"\n {10}Scroll View\n"));
         }
 
