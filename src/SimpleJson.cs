@@ -38,9 +38,9 @@ public static class SimpleJson
 
     public static T FromJson<T>(string json) where T : new()
     {
-        // Every comma with a digit on each side becomes '.', so "1,5" reads as 1.5; this runs over
-        // the whole text, strings and lists included.
-        json = Regex.Replace(json, @"(?<=\d),(?=\d)", ".");
+        // A comma between digits right after a key's colon becomes '.', so "x":1,5 reads as 1.5;
+        // lists keep their commas, and so do names such as "b1,2.png".
+        json = Regex.Replace(json, @"(?<=:\s*-?\d+),(?=\d)", ".");
         int idx = 0;
         var tok = NextToken(json, ref idx);
         // Only the first value is parsed; any text after it is ignored.
@@ -268,8 +268,7 @@ public static class SimpleJson
     }
 
     /// <summary>
-    /// Stops just past the first '}' or ']' that closes a level it did not open; commas at depth 0
-    /// do not stop it.
+    /// Stops on the ',', '}' or ']' that ends the value, at depth 0, and leaves it for the caller.
     /// </summary>
     private static void SkipValue(ref int i, string j)
     {
@@ -280,8 +279,9 @@ public static class SimpleJson
             if (c == '{' || c == '[') depth++;
             if (c == '}' || c == ']')
             {
-                if (depth-- == 0) { i++; break; }
+                if (depth-- == 0) break;
             }
+            if (c == ',' && depth == 0) break;
             if (c == '"' && j[i - 1] != '\\')
             {
                 // skip string

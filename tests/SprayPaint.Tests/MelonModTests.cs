@@ -38,6 +38,15 @@ namespace SprayPaint.Tests
             return HostProcess.Run(HOST, script, "--userdata", userData);
         }
 
+        /// <summary>A save folder whose Player_0/Spraypaint.json holds the given text.</summary>
+        private static string SaveFolder(string json)
+        {
+            string save = HostProcess.TempDir();
+            Directory.CreateDirectory(Path.Combine(save, "Player_0"));
+            File.WriteAllText(Path.Combine(save, "Player_0", "Spraypaint.json"), json);
+            return save;
+        }
+
         /// <summary>The text of the last dump.</summary>
         private static string LastDump(string log)
         {
@@ -201,9 +210,12 @@ namespace SprayPaint.Tests
         public void SaveAndLoad_BringsEverySprayBack()
         {
             string save = HostProcess.TempDir();
-            string log = Run(UserData("a.png", "b.png"), PLACE + @"
+            // A comma between digits in a name stays a comma.
+            string userData = UserData("a.png");
+            File.Copy(Path.Combine(HostProcess.RepoRoot(), "tests", "SprayPaint.Tests", "data", "b.png"), Path.Combine(userData, "Spraypaint", "b1,2.png"));
+            string log = Run(userData, PLACE + @"
                 back rightclick
-                click SprayThumb_b.png_BG
+                click SprayThumb_b1,2.png_BG
                 look 15 10
                 wait 3
                 E
@@ -221,15 +233,27 @@ namespace SprayPaint.Tests
             Assert.Contains("Player_0/Player.json, Player_0/Spraypaint.json", log);
             string json = File.ReadAllText(Path.Combine(save, "Player_0", "Spraypaint.json"));
             Assert.Contains("\"sprayName\":\"a.png\"", json);
-            Assert.Contains("\"sprayName\":\"b.png\"", json);
+            Assert.Contains("\"sprayName\":\"b1,2.png\"", json);
             Assert.Contains("Loaded 2 sprays.", log);
             string saved = LastDump(log.Substring(0, log.IndexOf("> save", StringComparison.Ordinal)));
             string[] before = Sprays(saved).Select(l => Regex.Replace(l, @"^\S*", "")).OrderBy(l => l).ToArray();
             string[] after = Sprays(LastDump(log)).Select(l => Regex.Replace(l, @"^\S*", "")).OrderBy(l => l).ToArray();
-            Assert.Equal(new[] { "a.png", "b.png" }, before.Select(l => Regex.Match(l, "material=(\\S*)").Groups[1].Value).ToArray());
-            // a.png was sprayed mirrored, b.png not.
+            Assert.Equal(new[] { "a.png", "b1,2.png" }, before.Select(l => Regex.Match(l, "material=(\\S*)").Groups[1].Value).ToArray());
+            // a.png was sprayed mirrored, b1,2.png not.
             Assert.Equal(new[] { "(-1.000, 1.000)", "(1.000, 1.000)" }, before.Select(l => Regex.Match(l, @"uv=(\S* \S*)").Groups[1].Value).ToArray());
             Assert.Equal(before, after);
+        }
+
+        [Fact]
+        public void Load_SkipsAFieldItDoesNotKnowAndReadsTheRest()
+        {
+            string save = SaveFolder(
+                "[{\"sprayName\":\"b.png\",\"note\":\"from another version\",\"position\":{\"x\":0,\"y\":1,\"z\":3.9},\"rotation\":{\"x\":0,\"y\":0,\"z\":0,\"w\":1},\"scale\":{\"x\":1,\"y\":1,\"z\":1},\"mirror\":true}]");
+            string log = Run(UserData("b.png"), "load " + save + "\nwait 3\ndump");
+
+            Assert.Contains("Loaded 1 sprays.", log);
+            string spray = Assert.Single(Sprays(LastDump(log)));
+            Assert.Contains("material=b.png pos=(0.000, 1.000, 3.900) rot=(0.000, 0.000, 0.000, 1.000) size=(1.000, 1.000, 1.000) uv=(-1.000, 1.000)", spray);
         }
 
         [Fact]
@@ -246,14 +270,15 @@ namespace SprayPaint.Tests
         }
 
         [Fact]
-        public void HarmlessMistakes_EmptyFolderAndMissingOrBadSubfile()
+        public void HarmlessMistakes_BadPngEmptyFolderAndMissingOrBadSubfile()
         {
             string empty = HostProcess.TempDir();
-            string bad = HostProcess.TempDir();
-            Directory.CreateDirectory(Path.Combine(bad, "Player_0"));
-            File.WriteAllText(Path.Combine(bad, "Player_0", "Spraypaint.json"), "[{\"sprayName\":");
-            string log = Run(UserData(), "phone open\nwait 3\nclick Sprays\nwait 2\ndump\nload " + empty + "\nload " + bad + "\nwait 2\ndump");
+            string bad = SaveFolder("[{\"sprayName\":");
+            string userData = UserData();
+            File.WriteAllText(Path.Combine(userData, "Spraypaint", "broken.png"), "not a png");
+            string log = Run(userData, "phone open\nwait 3\nclick Sprays\nwait 2\ndump\nload " + empty + "\nload " + bad + "\nwait 2\ndump");
 
+            Assert.Contains("Failed to load image: " + Path.Combine(userData, "Spraypaint", "broken.png"), log);
             Assert.Contains("... found 0 sprays.", log);
             Assert.DoesNotContain("SprayThumb_", log);
             Assert.Contains("Label text=\"Sprays\"", log);
@@ -267,9 +292,7 @@ namespace SprayPaint.Tests
         public void Save_WrapSafeLogsAnExceptionAndTheGameGoesOn()
         {
             // A saved spray whose image is gone loads without a material, so the next save throws in the postfix.
-            string save = HostProcess.TempDir();
-            Directory.CreateDirectory(Path.Combine(save, "Player_0"));
-            File.WriteAllText(Path.Combine(save, "Player_0", "Spraypaint.json"),
+            string save = SaveFolder(
                 "[{\"sprayName\":\"gone.png\",\"position\":{\"x\":0,\"y\":1,\"z\":3.9},\"rotation\":{\"x\":0,\"y\":0,\"z\":0,\"w\":1},\"scale\":{\"x\":1,\"y\":1,\"z\":1},\"mirror\":false}]");
             string again = HostProcess.TempDir();
             string log = Run(UserData("a.png"), "load " + save + "\nwait 2\nsave " + again + "\ndump");
