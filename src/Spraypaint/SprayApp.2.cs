@@ -143,7 +143,7 @@ namespace Spraypaint
 
             canvas.transform.localPosition = new Vector3(0, 0, 0);
             canvas.transform.localScale = new Vector3(1, 1, 1);
-            canvas.transform.localRotation = new Quaternion(0, 0, 0, 0);
+            canvas.transform.localRotation = Quaternion.identity;
 
             // Home screen icon:
             {
@@ -321,7 +321,7 @@ namespace Spraypaint
                 var image = imgBackgroundThumb.AddComponent<Image>();
                 image.type = Image.Type.Sliced;
                 image.pixelsPerUnitMultiplier = 40;
-                image.color = new Color(90, 90, 90);
+                image.color = new Color(90 / 255f, 90 / 255f, 90 / 255f);
                 image.sprite = roundedSprite;
 
                 var button = imgBackgroundThumb.AddComponent<Button>();
@@ -1027,6 +1027,7 @@ namespace Spraypaint
                 }
             }
 
+            sprites = sprites.Where(s => s != null).ToArray();
             MelonLogger.Msg("  ... found " + sprites.Length.ToString() + " sprays.");
 
             return sprites;
