@@ -73,8 +73,9 @@ public static class WavUtility
 
                 // Now read the data chunk.
                 int dataSize = reader.ReadInt32();
-                // For 16-bit mono, a 44100-byte data chunk gives 44100 * 8 / 16 = 22050 samples.
-                int sampleCount = (dataSize * 8) / (numChannels * bitsPerSample);
+                // Samples of all channels, interleaved: a 44100-byte 16-bit data chunk gives
+                // 44100 * 8 / 16 = 22050 samples, 11025 per channel in stereo.
+                int sampleCount = (dataSize * 8) / bitsPerSample;
                 float[] audioData = new float[sampleCount];
 
                 // Convert PCM data to floats.
