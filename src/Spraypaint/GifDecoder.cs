@@ -211,8 +211,8 @@ namespace SprayPaint
         }
 
         /// <summary>
-        /// Removes the memory caches for the full path and deletes the on-disk frame cache. A
-        /// texture still in use is kept alive and only dropped from the cache.
+        /// Removes the memory caches for the full path and the file name, and deletes the on-disk
+        /// frame cache. A texture still in use is kept alive and only dropped from the cache.
         /// </summary>
         internal static void PurgeImage(string sourcePath)
         {
@@ -225,6 +225,7 @@ namespace SprayPaint
                 if (s_cache.TryGetValue(full, out frames))
                 {
                     s_cache.Remove(full);
+                    s_cache.Remove(Path.GetFileName(full));
                     HashSet<Texture2D> used = CollectUsedTextures();
                     if (!FramesInUse(frames, used))
                     {
@@ -531,6 +532,7 @@ namespace SprayPaint
                 if (s_cache.TryGetValue(full, out frames))
                 {
                     s_cache.Remove(full);
+                    s_cache.Remove(Path.GetFileName(full));
                     HashSet<Texture2D> used = CollectUsedTextures();
                     if (!FramesInUse(frames, used))
                     {
@@ -561,12 +563,17 @@ namespace SprayPaint
             {
                 if (string.IsNullOrEmpty(sourcePath)) { return; }
                 string full = Path.GetFullPath(sourcePath);
-                // Both the given and the full-path keys are removed, because the cache holds
+                GifFrame[] old;
+                if (s_cache.TryGetValue(full, out old) && !FramesInUse(old, CollectUsedTextures())) { DestroyFrames(old); }
+                // The given, full-path and file-name keys are removed, because the cache holds
                 // entries under different key forms.
                 s_cache.Remove(sourcePath);
                 s_cache.Remove(full);
+                s_cache.Remove(Path.GetFileName(full));
                 byte burst;
                 s_atlasBakeFailed.TryRemove(full, out burst);
+                AtlasPagePreload pending;
+                if (s_atlasPreloads.TryGetValue(full, out pending)) { DestroyFrames(pending.Frames.ToArray()); }
                 s_atlasPreloads.Remove(full);
             }
             catch { /* atlas install hook raw dispose */ }
@@ -642,6 +649,7 @@ namespace SprayPaint
                     {
                         state.Failed = true;
                         s_atlasPreloads.Remove(path);
+                        DestroyFrames(state.Frames.ToArray());
                         SprayPaintPlugin.LogSource.LogWarning(
                             "[SprayPaint] atlas page missing, will retry " + Path.GetFileName(state.SourcePath)
                             + " page=" + state.NextPage);
@@ -652,6 +660,7 @@ namespace SprayPaint
                     {
                         state.Failed = true;
                         s_atlasPreloads.Remove(path);
+                        DestroyFrames(state.Frames.ToArray());
                         SprayPaintPlugin.LogSource.LogWarning(
                             "[SprayPaint] atlas page failed " + Path.GetFileName(state.SourcePath)
                             + " page=" + state.NextPage);
@@ -910,10 +919,10 @@ namespace SprayPaint
                 string label = string.IsNullOrEmpty(r.Path) ? "?" : Path.GetFileName(r.Path);
                 if (!string.IsNullOrEmpty(r.Error))
                 {
-                    // Only the "too large" error marks the path as failed, which stops GetFrames
-                    // from restarting a bake. No error this method's build produces contains that
-                    // phrase.
-                    if (r.Error.IndexOf("atlas too large", StringComparison.OrdinalIgnoreCase) >= 0
+                    // Only the "too large" and "too many pages" errors mark the path as failed,
+                    // which stops GetFrames from restarting a bake.
+                    if ((r.Error.IndexOf("too large", StringComparison.OrdinalIgnoreCase) >= 0
+                        || r.Error.IndexOf("too many pages", StringComparison.OrdinalIgnoreCase) >= 0)
                         && !string.IsNullOrEmpty(r.Path))
                     {
                         s_atlasBakeFailed[r.Path] = 1;
@@ -964,6 +973,7 @@ namespace SprayPaint
                     if (input != null && !string.IsNullOrEmpty(input.Path))
                     {
                         s_atlasBakeRunning.TryRemove(input.Path, out _ab);
+                        s_atlasBakeFailed[input.Path] = 1;
                     }
                     s_atlasBakeSlots.Release();
                     SprayPaintPlugin.LogSource.LogWarning(

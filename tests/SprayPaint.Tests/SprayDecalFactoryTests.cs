@@ -255,6 +255,21 @@ namespace SprayPaint.Tests
         }
 
         [Fact]
+        public void GifsThatCannotBeBaked_AreTriedOnce()
+        {
+            // A GIF cut off after its header, and one wider than an atlas page (4097x1).
+            string cut = Game("ImageFile = cut.gif");
+            File.WriteAllBytes(Path.Combine(Sprays(cut), "cut.gif"), File.ReadAllBytes(Data("anim.gif")).Take(13).ToArray());
+            string wide = Game("ImageFile = long.gif\nGifMaxTextureSize = 5000\nAtlasMaxSize = 5000");
+            File.WriteAllBytes(Path.Combine(Sprays(wide), "long.gif"), Encoding.ASCII.GetBytes("GIF89a").Concat(new byte[]
+                { 0x01, 0x10, 1, 0, 0x80, 0, 0, 255, 255, 255, 0, 0, 0, 0x2C, 0, 0, 0, 0, 1, 0, 1, 0, 0, 2, 2, 0x44, 1, 0, 0x3B }).ToArray());
+            Task<string> cutLog = Task.Run(() => Run(cut, "wait 240"));
+            string wideLog = Run(wide, "wait 240");
+            Assert.Single(Regex.Matches(cutLog.Result, "atlas bake failed cut.gif"));
+            Assert.Single(Regex.Matches(wideLog, "atlas bake build failed: atlas frame too large long.gif"));
+        }
+
+        [Fact]
         public void MaxDecalsDropsTheOldest_AndAvoidOverlapSkipsTheSameSpot()
         {
             string game = Game("ImageFile = wide.png\nSize = 0.5\nMaxDecals = 2", "wide.png");
