@@ -64,9 +64,8 @@ internal struct SprayData
             if (ms.Position < ms.Length)
             {
                 int len = br.ReadInt32();
-                // Bad or oversized lengths leave the field empty and do not skip its bytes, so
-                // later fields read from the wrong offset.
-                if (len > 0 && len <= 256 && ms.Position + len <= ms.Length)
+                // A length of zero or less, or past the end of the data, leaves the field empty.
+                if (len > 0 && ms.Position + len <= ms.Length)
                     result.Image = Encoding.UTF8.GetString(br.ReadBytes(len));
             }
             if (ms.Position < ms.Length)

@@ -880,7 +880,7 @@ namespace SprayPaint
                 List<ulong> stale = null;
                 foreach (KeyValuePair<ulong, Incoming> kv in s_incoming)
                 {
-                    if (kv.Value == null || now - kv.Value.StartedAt > IncomingTimeout)
+                    if (kv.Value == null || now - kv.Value.LastChunkAt > IncomingTimeout)
                     {
                         if (stale == null) stale = new List<ulong>();
                         stale.Add(kv.Key);

@@ -130,6 +130,37 @@ namespace SprayPaint.Tests
             }
         }
 
+        /// <summary>A download that takes over two minutes at the 64 KB/s floor completes while chunks keep coming.</summary>
+        [Fact]
+        public void SlowDownloadOverTwoMinutesCompletes()
+        {
+            string gameA = Game("[Paint]\nImageFile = big.gif\n[Network]\nServeFiles = true\nUploadLimitKB = 64", "anim.gif");
+            byte[] gif = File.ReadAllBytes(Data("anim.gif")).Concat(new byte[8400 * 1024]).ToArray();
+            File.WriteAllBytes(Path.Combine(Sprays(gameA), "big.gif"), gif);
+            var (a, b) = Pair(gameA, Game("[Network]\nAutoDownload = true"));
+            using (a)
+            using (b)
+            {
+                a.WaitFor(@"atlas ready big\.gif");
+                a.Send("hold H 2");
+                b.WaitFor(@"downloaded image=big\.gif bytes=" + gif.Length, 180000);
+            }
+        }
+
+        /// <summary>An image name of more than 256 UTF-8 bytes (90 CJK characters) reaches Bob whole.</summary>
+        [Fact]
+        public void LongImageNameReachesTeammate()
+        {
+            string name = new string('图', 90) + ".png";
+            var (a, b) = Pair(Game("[Paint]\nImageFile = " + name), Game(""));
+            using (a)
+            using (b)
+            {
+                a.Send("hold H 2");
+                Assert.Equal("remote image=" + name, b.WaitFor(@"remote image=[^ ]*|unsupported spray protocol").Value);
+            }
+        }
+
         /// <summary>
         /// Alice serves nothing. Without AutoDownload Bob's spray just waits: no request, no label. Turned on
         /// from the menu, Bob asks and shows "Downloading..." over the spot, but nothing is sent.
