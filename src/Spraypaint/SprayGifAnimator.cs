@@ -117,10 +117,14 @@ public class SprayGifAnimator : MonoBehaviour
         if (TargetRenderer2 != null) TargetRenderer2.SetPropertyBlock(m_block);
         if (TargetMaterial != null)
         {
-            // Shared materials are written directly, so every user of this material changes frame
-            // together.
+            // Shared materials are written directly, texture and UV rect, so every user of this
+            // material changes frame together.
             if (TargetMaterial.HasProperty("_MainTex")) TargetMaterial.SetTexture("_MainTex", Frames[m_index]);
             if (TargetMaterial.HasProperty("_DecalTex")) TargetMaterial.SetTexture("_DecalTex", Frames[m_index]);
+            foreach (string tex in new[] { "_MainTex", "_DecalTex" })
+            {
+                if (TargetMaterial.HasProperty(tex)) { TargetMaterial.SetTextureScale(tex, new Vector2(uv2.x, uv2.y)); TargetMaterial.SetTextureOffset(tex, new Vector2(uv2.z, uv2.w)); }
+            }
         }
     }
 }

@@ -369,6 +369,8 @@ namespace UnityEngine
         public Color GetColor(string name) => m_props.TryGetValue(name, out object v) && v is Vector4 vec ? (Color)vec : Get(name, name == "_Color" ? Color.white : new Color(0f, 0f, 0f, 0f));
         public void SetVector(string name, Vector4 value) => Set(name, value, Rendering.ShaderPropertyType.Vector);
         public Vector4 GetVector(string name) => m_props.TryGetValue(name, out object v) && v is Color c ? (Vector4)c : Get(name, Vector4.zero);
+        public void SetTextureScale(string name, Vector2 value) { Vector4 st = GetVector(name + "_ST"); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
+        public void SetTextureOffset(string name, Vector2 value) { Vector4 st = GetVector(name + "_ST"); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
