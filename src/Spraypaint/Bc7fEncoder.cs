@@ -68,8 +68,8 @@ namespace SprayPaint
                 // a block contiguous, as the native call expects.
                 byte[] pixels = new byte[nBlocks * 64];
                 int p = 0;
-                for (int by = 0; by < height; by += 4)
-                    for (int bx = 0; bx < width; bx += 4)
+                for (int by = 0; by + 4 <= height; by += 4)
+                    for (int bx = 0; bx + 4 <= width; bx += 4)
                         for (int ry = 0; ry < 4; ry++)
                         {
                             int row = (by + ry) * width + bx;

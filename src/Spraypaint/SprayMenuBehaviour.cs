@@ -1836,7 +1836,7 @@ namespace SprayPaint
         }
 
         /// <summary>
-        /// Jumps to the first cell of the page and queues only that page's previews.
+        /// Jumps to the first cell of the page and queues that page's previews first.
         /// </summary>
         private void SwitchGridPage(int delta)
         {
@@ -1847,6 +1847,7 @@ namespace SprayPaint
             m_previewQueue.Clear();
             int start = m_gridPage * pageSize;
             for (int i = start; i < Mathf.Min(GridCount(), start + pageSize); i++) m_previewQueue.Enqueue(GridImageAt(i));
+            for (int i = 0; i < GridCount(); i++) if (i < start || i >= start + pageSize) m_previewQueue.Enqueue(GridImageAt(i));
         }
 
         /// <summary>

@@ -227,7 +227,11 @@ namespace SprayPaint
 
                 string path = SprayPaintPlugin.ResolveImagePath(image);
                 if (string.IsNullOrEmpty(path))
+                {
+                    byte dummy;
+                    SprayPaintState.AsyncTextureQueued.TryRemove(image, out dummy);
                     return;
+                }
 
                 SprayDecalFactory.SprayImageFormat format = SprayDecalFactory.DetectImageFormat(path);
                 // Only PNG and JPEG go through the background decoder. Any other format is dropped
@@ -545,6 +549,7 @@ namespace SprayPaint
                         Destroy(m_waiting[i].Placeholder);
                 }
                 m_waiting.Clear();
+                m_localWaiting.Clear();
                 SprayPaintState.WaitingSpray w;
                 while (SprayPaintState.WaitingSprays.TryDequeue(out w))
                 {
