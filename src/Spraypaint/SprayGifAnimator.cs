@@ -119,11 +119,12 @@ public class SprayGifAnimator : MonoBehaviour
         {
             // Shared materials are written directly, texture and UV rect, so every user of this
             // material changes frame together.
-            if (TargetMaterial.HasProperty("_MainTex")) TargetMaterial.SetTexture("_MainTex", Frames[m_index]);
-            if (TargetMaterial.HasProperty("_DecalTex")) TargetMaterial.SetTexture("_DecalTex", Frames[m_index]);
             foreach (string tex in new[] { "_MainTex", "_DecalTex" })
             {
-                if (TargetMaterial.HasProperty(tex)) { TargetMaterial.SetTextureScale(tex, new Vector2(uv2.x, uv2.y)); TargetMaterial.SetTextureOffset(tex, new Vector2(uv2.z, uv2.w)); }
+                if (!TargetMaterial.HasProperty(tex)) continue;
+                TargetMaterial.SetTexture(tex, Frames[m_index]);
+                TargetMaterial.SetTextureScale(tex, new Vector2(uv2.x, uv2.y));
+                TargetMaterial.SetTextureOffset(tex, new Vector2(uv2.z, uv2.w));
             }
         }
     }
