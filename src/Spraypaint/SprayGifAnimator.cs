@@ -110,9 +110,9 @@ public class SprayGifAnimator : MonoBehaviour
         }
         m_block.SetTexture("_MainTex", Frames[m_index]);
         // Default matches the mirrored full-image mapping built above for a whole rect.
-        Vector4 uv2 = Uvs != null && m_index < Uvs.Length ? Uvs[m_index] : new Vector4(-1f, 1f, 1f, 0f);
-        m_block.SetVector("_MainTex_ST", uv2);
-        m_block.SetVector("_DecalTex_ST", uv2);
+        Vector4 st = Uvs != null && m_index < Uvs.Length ? Uvs[m_index] : new Vector4(-1f, 1f, 1f, 0f);
+        m_block.SetVector("_MainTex_ST", st);
+        m_block.SetVector("_DecalTex_ST", st);
         if (TargetRenderer != null) TargetRenderer.SetPropertyBlock(m_block);
         if (TargetRenderer2 != null) TargetRenderer2.SetPropertyBlock(m_block);
         if (TargetMaterial != null)
@@ -123,8 +123,8 @@ public class SprayGifAnimator : MonoBehaviour
             {
                 if (!TargetMaterial.HasProperty(tex)) continue;
                 TargetMaterial.SetTexture(tex, Frames[m_index]);
-                TargetMaterial.SetTextureScale(tex, new Vector2(uv2.x, uv2.y));
-                TargetMaterial.SetTextureOffset(tex, new Vector2(uv2.z, uv2.w));
+                TargetMaterial.SetTextureScale(tex, new Vector2(st.x, st.y));
+                TargetMaterial.SetTextureOffset(tex, new Vector2(st.z, st.w));
             }
         }
     }
