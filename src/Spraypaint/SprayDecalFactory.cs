@@ -1363,8 +1363,7 @@ internal static class SprayDecalFactory
             Color32[] pixels = texture.GetPixels32();
             UnityEngine.Object.Destroy(texture);
             ProcessStatic(ref pixels, ref w, ref h);
-            Texture2D result = BuildStaticTexture(name, pixels, w, h);
-            PutTexture(name, result);
+            PutTexture(name, BuildStaticTexture(name, pixels, w, h));
             string path = SprayPaintPlugin.ResolveImagePath(name);
             if (!string.IsNullOrEmpty(path) && Flag(SprayPaintPlugin.CfgStaticTextureCache, true))
                 WriteTextureCache(name, path, pixels, w, h);
