@@ -1,7 +1,6 @@
 using StbImageSharp;
 using UnityEngine;
 using UnityEngine.Rendering;
-using FName = UnityEngine.TextureFormat;
 
 namespace SprayPaint
 {
