@@ -1971,19 +1971,19 @@ namespace SprayPaint
             {
                 m_presetDeleteConfirm = false;
             }
-            bool paint = m_presetGridIndex >= 6;
-            int slot = paint ? m_presetGridIndex - 6 : m_presetGridIndex;
+            bool pure = m_presetGridIndex >= 6;
+            int slot = pure ? m_presetGridIndex - 6 : m_presetGridIndex;
             if (Input.GetKeyDown(KeyCode.Y))
             {
                 m_presetDeleteConfirm = false;
                 // Shift+Y overwrites the highlighted slot with current settings.
                 if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
                 {
-                    SavePreset(slot, paint);
+                    SavePreset(slot, pure);
                 }
                 else
                 {
-                    ApplyPreset(slot, paint);
+                    ApplyPreset(slot, pure);
                 }
             }
             // Delete takes two Backspace presses; the first only arms the confirmation.
@@ -1992,12 +1992,12 @@ namespace SprayPaint
                 if (!m_presetDeleteConfirm)
                 {
                     m_presetDeleteConfirm = true;
-                    SprayPaintPlugin.LogSource.LogInfo("[SprayPaint] preset delete confirm index=" + m_presetGridIndex + " pure=" + paint + " slot=" + slot);
+                    SprayPaintPlugin.LogSource.LogInfo("[SprayPaint] preset delete confirm index=" + m_presetGridIndex + " pure=" + pure + " slot=" + slot);
                     return;
                 }
-                ClearPreset(slot, paint);
+                ClearPreset(slot, pure);
                 m_presetDeleteConfirm = false;
-                SprayPaintPlugin.LogSource.LogInfo("[SprayPaint] preset cleared index=" + m_presetGridIndex + " pure=" + paint + " slot=" + slot);
+                SprayPaintPlugin.LogSource.LogInfo("[SprayPaint] preset cleared index=" + m_presetGridIndex + " pure=" + pure + " slot=" + slot);
             }
         }
 
