@@ -2696,7 +2696,7 @@ namespace SprayPaint
                         }
                         else if (evt.keyCode != KeyCode.None)
                         {
-                            SetRebindKey(m_rebindRow, ((KeyCode)evt.keyCode).ToString());
+                            SetRebindKey(m_rebindRow, evt.keyCode.ToString());
                             m_rebindRow = -1;
                         }
                         // The event is consumed so the same key is not handled again this frame.
