@@ -149,7 +149,7 @@ namespace SprayPaint
         /// switching tabs, and its index must match the three category-name arrays.
         /// </summary>
         private static readonly int[][] s_categories = {
-            new int[] { 0, 1, 2, RowReceivedGallery, RowMaxTexture, RowStaticBC7, RowStaticBC7Max, RowAtlasMaxSize, RowAtlasBC7Quality, RowLanguage },
+            new int[] { RowImage, RowSize, RowAspect, RowReceivedGallery, RowMaxTexture, RowStaticBC7, RowStaticBC7Max, RowAtlasMaxSize, RowAtlasBC7Quality, RowLanguage },
             new int[] { RowUsePureColor, RowColor, RowShape, RowColorR, RowColorG, RowColorB, RowFavoriteColor },
             new int[] { RowStaticBrightness, RowStaticGamma, RowStaticOpacity, RowGifBrightness, RowGifGamma, RowGifOpacity, RowPureBrightness, RowPureGamma, RowPureOpacity, RowMenuOpacity, RowMenuX, RowMenuY, RowSpraySound },
             new int[] { RowLifetime, RowMaxDecals, RowInterval, RowRotation, RowGroundSingleSided, RowAvoidOverlap, RowOverlapPreset, RowCullEnabled, RowCullDistance, RowDoubleSided },
