@@ -223,8 +223,7 @@ namespace SprayPaint
         private int m_gridIndex;
         private int m_gridPage;
         /// <summary>
-        /// GridColumns times GridRows equals GridPageSize (5 x 3 = 15); the grid code repeats these
-        /// numbers as literals.
+        /// GridColumns times GridRows equals GridPageSize (5 x 3 = 15).
         /// </summary>
         private const int GridColumns = 5;
         private const int GridRows = 3;
@@ -1773,7 +1772,7 @@ namespace SprayPaint
             // ImagePosition is 1-based with 0 for none, so subtracting 1 gives the grid index,
             // clamped to the list.
             m_gridIndex = Mathf.Clamp(ImagePosition() - 1, 0, Mathf.Max(0, m_images.Count - 1));
-            m_gridPage = m_gridIndex / 15;
+            m_gridPage = m_gridIndex / GridPageSize;
             m_previewQueue.Clear();
             for (int i = 0; i < m_images.Count; i++)
             {
@@ -1789,8 +1788,7 @@ namespace SprayPaint
         /// </summary>
         private void HandleGrid()
         {
-            const int pageSize = 15;
-            int pageCount = Mathf.Max(1, (GridCount() + pageSize - 1) / pageSize);
+            int pageCount = Mathf.Max(1, (GridCount() + GridPageSize - 1) / GridPageSize);
 
             // Q/E switch gallery pages without moving onto every skipped item.
             if (Input.GetKeyDown(KeyCode.Q) || Input.GetKeyDown(KeyCode.PageUp)) SwitchGridPage(-1);
@@ -1798,10 +1796,10 @@ namespace SprayPaint
             if (Input.GetKeyDown(KeyCode.LeftArrow))
             {
                 // At the first cell of a page, left jumps to the last cell of the previous page.
-                if (m_gridIndex % pageSize == 0 && m_gridPage > 0)
+                if (m_gridIndex % GridPageSize == 0 && m_gridPage > 0)
                 {
                     m_gridPage--;
-                    m_gridIndex = Mathf.Min((m_gridPage + 1) * pageSize - 1, GridCount() - 1);
+                    m_gridIndex = Mathf.Min((m_gridPage + 1) * GridPageSize - 1, GridCount() - 1);
                 }
                 else m_gridIndex--;
             }
@@ -1809,20 +1807,20 @@ namespace SprayPaint
             {
                 // Position 14 is the last cell of a page; right there moves to the next page's
                 // first cell.
-                if (m_gridIndex % pageSize == 14 && m_gridPage < pageCount - 1)
+                if (m_gridIndex % GridPageSize == 14 && m_gridPage < pageCount - 1)
                 {
                     m_gridPage++;
-                    m_gridIndex = m_gridPage * pageSize;
+                    m_gridIndex = m_gridPage * GridPageSize;
                 }
                 else m_gridIndex++;
             }
-            if (Input.GetKeyDown(KeyCode.UpArrow)) m_gridIndex -= 5;
-            if (Input.GetKeyDown(KeyCode.DownArrow)) m_gridIndex += 5;
+            if (Input.GetKeyDown(KeyCode.UpArrow)) m_gridIndex -= GridColumns;
+            if (Input.GetKeyDown(KeyCode.DownArrow)) m_gridIndex += GridColumns;
             m_gridPage = Mathf.Clamp(m_gridPage, 0, pageCount - 1);
             m_gridIndex = Mathf.Clamp(m_gridIndex, 0, Mathf.Max(0, GridCount() - 1));
             // The page is recomputed from the clamped index, so the page always contains the
             // selection.
-            m_gridPage = m_gridIndex / pageSize;
+            m_gridPage = m_gridIndex / GridPageSize;
             if (Input.GetKeyDown(KeyCode.Y))
             {
                 SelectGridImage();
@@ -1840,14 +1838,13 @@ namespace SprayPaint
         /// </summary>
         private void SwitchGridPage(int delta)
         {
-            const int pageSize = 15;
-            int pageCount = Mathf.Max(1, (GridCount() + pageSize - 1) / pageSize);
+            int pageCount = Mathf.Max(1, (GridCount() + GridPageSize - 1) / GridPageSize);
             m_gridPage = Mathf.Clamp(m_gridPage + delta, 0, pageCount - 1);
-            m_gridIndex = Mathf.Clamp(m_gridPage * pageSize, 0, Mathf.Max(0, GridCount() - 1));
+            m_gridIndex = Mathf.Clamp(m_gridPage * GridPageSize, 0, Mathf.Max(0, GridCount() - 1));
             m_previewQueue.Clear();
-            int start = m_gridPage * pageSize;
-            for (int i = start; i < Mathf.Min(GridCount(), start + pageSize); i++) m_previewQueue.Enqueue(GridImageAt(i));
-            for (int i = 0; i < GridCount(); i++) if (i < start || i >= start + pageSize) m_previewQueue.Enqueue(GridImageAt(i));
+            int start = m_gridPage * GridPageSize;
+            for (int i = start; i < Mathf.Min(GridCount(), start + GridPageSize); i++) m_previewQueue.Enqueue(GridImageAt(i));
+            for (int i = 0; i < GridCount(); i++) if (i < start || i >= start + GridPageSize) m_previewQueue.Enqueue(GridImageAt(i));
         }
 
         /// <summary>
@@ -2161,25 +2158,23 @@ namespace SprayPaint
         /// </summary>
         private void DrawGrid()
         {
-            const int cols = 5;
-            const int pageSize = 15;
             Rect panel = SubmenuPanel(740f, 590f);
             DrawPanel(panel);
             GUI.Label(new Rect(panel.x + 12f, panel.y + 6f, panel.width - 24f, 24f), L("Choose image", "选择图片"), m_title);
-            int pageCount = Mathf.Max(1, (GridCount() + pageSize - 1) / pageSize);
+            int pageCount = Mathf.Max(1, (GridCount() + GridPageSize - 1) / GridPageSize);
             GUI.Label(new Rect(panel.x + 12f, panel.y + 32f, panel.width - 24f, 20f), L("Page " + (m_gridPage + 1) + "/" + pageCount + "   Y select   Q/E page   R switch gallery   ESC back", "第 " + (m_gridPage + 1) + "/" + pageCount + " 页   Y 选择   Q/E 翻页   R 切换图库   ESC 返回"), m_small);
-            int start = m_gridPage * pageSize;
+            int start = m_gridPage * GridPageSize;
             float gridX = panel.x + 20f;
             float gridY = panel.y + 60f;
-            for (int i = 0; i < pageSize; i++)
+            for (int i = 0; i < GridPageSize; i++)
             {
                 int idx = start + i;
                 if (idx >= GridCount())
                 {
                     break;
                 }
-                int col = i % cols;
-                int row = i / cols;
+                int col = i % GridColumns;
+                int row = i / GridColumns;
                 Rect cell = new Rect(gridX + col * 140f, gridY + row * 150f, 134f, 144f);
                 bool selected = idx == m_gridIndex;
                 if (selected)
