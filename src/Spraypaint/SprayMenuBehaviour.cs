@@ -231,7 +231,7 @@ namespace SprayPaint
         private int m_browserIndex;
         private int m_browserScroll;
         /// <summary>
-        /// Matches the literal 12 used for browser scrolling and drawing.
+        /// Used for browser scrolling and drawing.
         /// </summary>
         private const int BrowserRows = 12;
         private static SprayMenuBehaviour s_instance;
@@ -2254,8 +2254,8 @@ namespace SprayPaint
             if (Input.GetKeyDown(KeyCode.LeftArrow)) BrowserParent();
             if (Input.GetKeyDown(KeyCode.DownArrow)) BrowserMove(1);
             if (Input.GetKeyDown(KeyCode.UpArrow)) BrowserMove(-1);
-            if (Input.GetKeyDown(KeyCode.PageDown)) BrowserMove(12);
-            if (Input.GetKeyDown(KeyCode.PageUp)) BrowserMove(-12);
+            if (Input.GetKeyDown(KeyCode.PageDown)) BrowserMove(BrowserRows);
+            if (Input.GetKeyDown(KeyCode.PageUp)) BrowserMove(-BrowserRows);
             if (Input.GetKeyDown(KeyCode.Y)) BrowserActivate();
         }
 
@@ -2265,7 +2265,7 @@ namespace SprayPaint
             m_browserIndex = Mathf.Clamp(m_browserIndex + delta, 0, m_browserEntries.Count - 1);
             if (m_browserIndex < m_browserScroll) m_browserScroll = m_browserIndex;
             // Keeps the cursor inside a 12-line window.
-            if (m_browserIndex >= m_browserScroll + 12) m_browserScroll = m_browserIndex - 12 + 1;
+            if (m_browserIndex >= m_browserScroll + BrowserRows) m_browserScroll = m_browserIndex - BrowserRows + 1;
         }
 
         private void BrowserParent()
@@ -2792,7 +2792,7 @@ namespace SprayPaint
             GUI.Label(new Rect(panel.x + 12f, panel.y + 6f, 876f, 24f), L("Choose spray image", "选择喷漆图片"), m_title);
             GUI.Label(new Rect(panel.x + 12f, panel.y + 34f, 876f, 20f), L("Path: ", "路径：") + m_browserPath, m_small);
             float y = panel.y + 60f;
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < BrowserRows; i++)
             {
                 int idx = m_browserScroll + i;
                 if (idx >= m_browserEntries.Count) break;
@@ -2815,7 +2815,7 @@ namespace SprayPaint
                     }
                 }
             }
-            GUI.Label(new Rect(panel.x + 12f, panel.y + 60f + 12 * 24f + 4f, 876f, 20f), L("Up/Down select  Y open/select  ESC back", "↑↓ 选择  Y 打开/选择  Backspace 上一级  ESC 返回"), m_small);
+            GUI.Label(new Rect(panel.x + 12f, panel.y + 60f + BrowserRows * 24f + 4f, 876f, 20f), L("Up/Down select  Y open/select  ESC back", "↑↓ 选择  Y 打开/选择  Backspace 上一级  ESC 返回"), m_small);
         }
 
         /// <summary>
