@@ -2645,7 +2645,7 @@ namespace SprayPaint
         /// </summary>
         private static float UiScale()
         {
-            return Mathf.Clamp((float)Screen.height / 1080f, 0.8f, 2.5f);
+            return Mathf.Clamp(Screen.height / 1080f, 0.8f, 2.5f);
         }
 
         /// <summary>
