@@ -304,8 +304,7 @@ namespace SprayPaint
                 string full = Path.GetFullPath(sourcePath);
                 PurgeImage(full);
                 s_atlasPreloads.Remove(full);
-                byte burst;
-                s_atlasBakeFailed.TryRemove(full, out burst);
+                s_atlasBakeFailed.TryRemove(full, out _);
             }
             catch { /* failed-flag reset raw dispose */ }
         }
@@ -570,8 +569,7 @@ namespace SprayPaint
                 s_cache.Remove(sourcePath);
                 s_cache.Remove(full);
                 s_cache.Remove(Path.GetFileName(full));
-                byte burst;
-                s_atlasBakeFailed.TryRemove(full, out burst);
+                s_atlasBakeFailed.TryRemove(full, out _);
                 AtlasPagePreload pending;
                 if (s_atlasPreloads.TryGetValue(full, out pending)) { DestroyFrames(pending.Frames.ToArray()); }
                 s_atlasPreloads.Remove(full);
@@ -814,8 +812,7 @@ namespace SprayPaint
                 }
                 if (force)
                 {
-                    byte burst;
-                    s_atlasBakeFailed.TryRemove(full, out burst);
+                    s_atlasBakeFailed.TryRemove(full, out _);
                 }
                 if (!s_atlasBakeRunning.TryAdd(full, 0)) { return; }
                 Task.Factory.StartNew(() =>
@@ -956,8 +953,7 @@ namespace SprayPaint
                         if (r.Preload) { GetFrames(r.Path); }
                     }
                 }
-                byte _ab;
-                if (!string.IsNullOrEmpty(r.Path)) { s_atlasBakeRunning.TryRemove(r.Path, out _ab); }
+                if (!string.IsNullOrEmpty(r.Path)) { s_atlasBakeRunning.TryRemove(r.Path, out _); }
                 // Releases the slot taken in BeginAtlasBake, so every input must end in exactly
                 // one release: here or in the failure branch below.
                 s_atlasBakeSlots.Release();
@@ -969,10 +965,9 @@ namespace SprayPaint
             {
                 if (input == null || !string.IsNullOrEmpty(input.Error) || input.Frames == null || input.Frames.Length == 0)
                 {
-                    byte _ab;
                     if (input != null && !string.IsNullOrEmpty(input.Path))
                     {
-                        s_atlasBakeRunning.TryRemove(input.Path, out _ab);
+                        s_atlasBakeRunning.TryRemove(input.Path, out _);
                         s_atlasBakeFailed[input.Path] = 1;
                     }
                     s_atlasBakeSlots.Release();
