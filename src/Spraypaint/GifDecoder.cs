@@ -801,10 +801,10 @@ namespace SprayPaint
                 string full = Path.GetFullPath(path);
                 if (!force)
                 {
-                    int burstTick;
-                    if (s_atlasBakedTick.TryGetValue(full, out burstTick))
+                    int bakedTick;
+                    if (s_atlasBakedTick.TryGetValue(full, out bakedTick))
                     {
-                        int elapsedMs = Environment.TickCount - burstTick;
+                        int elapsedMs = Environment.TickCount - bakedTick;
                         // Non-forced requests within 2.5 s of a completed bake are ignored. A
                         // negative elapsed value after a TickCount wrap is not treated as recent.
                         if (elapsedMs >= 0 && elapsedMs < 2500) { return; }
@@ -935,13 +935,13 @@ namespace SprayPaint
                     bool wasBurst = false;
                     try
                     {
-                        int nowBurst = Environment.TickCount;
-                        if (s_atlasBakedTick.TryGetValue(r.Path, out int lastBurst))
+                        int nowTick = Environment.TickCount;
+                        if (s_atlasBakedTick.TryGetValue(r.Path, out int lastBakedTick))
                         {
-                            int elapsedMs = nowBurst - lastBurst;
+                            int elapsedMs = nowTick - lastBakedTick;
                             if (elapsedMs >= 0 && elapsedMs < 1000) { wasBurst = true; }
                         }
-                        s_atlasBakedTick[r.Path] = nowBurst;
+                        s_atlasBakedTick[r.Path] = nowTick;
                     }
                     catch { /* raw dispose */ }
                     // New atlas on disk — drop old preview/frames so next load uses atlas.
