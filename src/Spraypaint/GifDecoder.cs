@@ -979,8 +979,7 @@ namespace SprayPaint
                 Task.Factory.StartNew(() =>
                 {
                     try { Il2CppThreadScope.AttachCurrentThread(); } catch { /* raw dispose */ }
-                    AtlasBakeResult r = BuildAtlasFile(job);
-                    s_atlasBakeResults.Enqueue(r);
+                    s_atlasBakeResults.Enqueue(BuildAtlasFile(job));
                 }, TaskCreationOptions.LongRunning);
             }
         }
@@ -1403,8 +1402,7 @@ namespace SprayPaint
                             int flags = data[pos];
                             disposal = (flags >> 2) & 0x07;
                             delayCs = data[pos + 1] | (data[pos + 2] << 8);
-                            int transIndex = data[pos + 3];
-                            transparent = transIndex;
+                            transparent = data[pos + 3];
                             hasTransparency = (flags & 0x01) != 0;
                             pos += blockSize;
                             hasGce = true;
