@@ -232,10 +232,10 @@ namespace SprayPaint
                 List<string> removed = new List<string>();
                 if (Directory.Exists(atlasDir))
                 {
-                    string[] temps = Directory.GetFiles(atlasDir, "*.gifatlas*");
-                    for (int i = 0; i < temps.Length; i++)
+                    string[] atlasFiles = Directory.GetFiles(atlasDir, "*.gifatlas*");
+                    for (int i = 0; i < atlasFiles.Length; i++)
                     {
-                        string name = Path.GetFileName(temps[i]);
+                        string name = Path.GetFileName(atlasFiles[i]);
                         // The image name is everything before ".gifatlas", for example
                         // "cat.png.gifatlas.tmp" gives "cat.png".
                         int m = name.IndexOf(".gifatlas", StringComparison.OrdinalIgnoreCase);
@@ -245,7 +245,7 @@ namespace SprayPaint
                         string srcPath = Path.Combine(SprayPaintPlugin.SprayFolder, source);
                         string recvPath = Path.Combine(SprayPaintPlugin.ReceivedFolder, source);
                         if (File.Exists(srcPath) || File.Exists(recvPath)) continue;
-                        try { File.Delete(temps[i]); removed.Add(source); } catch { }
+                        try { File.Delete(atlasFiles[i]); removed.Add(source); } catch { }
                     }
                 }
 
