@@ -190,14 +190,14 @@ namespace SprayPaint
                 int removed = 0;
                 string dir = SprayPaintPlugin.SprayFolder;
 
-                string scratch = Path.Combine(dir, ".texturecache");
-                if (Directory.Exists(scratch))
+                string textureCacheDir = Path.Combine(dir, ".texturecache");
+                if (Directory.Exists(textureCacheDir))
                 {
-                    string[] cacheFiles2 = Directory.GetFiles(scratch, "*.texcache");
-                    for (int i = 0; i < cacheFiles2.Length; i++)
+                    string[] texCacheFiles = Directory.GetFiles(textureCacheDir, "*.texcache");
+                    for (int i = 0; i < texCacheFiles.Length; i++)
                     {
-                        if (known.Contains(Full(cacheFiles2[i]))) continue;
-                        try { File.Delete(cacheFiles2[i]); removed++; } catch { }
+                        if (known.Contains(Full(texCacheFiles[i]))) continue;
+                        try { File.Delete(texCacheFiles[i]); removed++; } catch { }
                     }
                 }
 
@@ -273,11 +273,11 @@ namespace SprayPaint
                     }
                 }
                 catch { }
-                var scratchDir = Path.Combine(SprayPaintPlugin.SprayFolder, ".texturecache");
-                if (Directory.Exists(scratchDir))
+                var textureCacheDir = Path.Combine(SprayPaintPlugin.SprayFolder, ".texturecache");
+                if (Directory.Exists(textureCacheDir))
                 {
                     int removedCache = 0;
-                    string[] cacheFiles = Directory.GetFiles(scratchDir);
+                    string[] cacheFiles = Directory.GetFiles(textureCacheDir);
                     for (int i = 0; i < cacheFiles.Length; i++)
                     {
                         if (known.Contains(Full(cacheFiles[i]))) continue;
