@@ -1194,44 +1194,44 @@ namespace SprayPaint
                 if (interval > 0f)
                 {
                     float lastAt;
-                    float now2 = UnityEngine.Time.unscaledTime;
-                    if (s_remoteSprayAt.TryGetValue(senderId, out lastAt) && now2 - lastAt < interval)
+                    float now = UnityEngine.Time.unscaledTime;
+                    if (s_remoteSprayAt.TryGetValue(senderId, out lastAt) && now - lastAt < interval)
                         return;
-                    s_remoteSprayAt[senderId] = now2;
+                    s_remoteSprayAt[senderId] = now;
                 }
-                SprayData data2;
-                if (!SprayData.TryFromBytes(data, out data2))
+                SprayData spray;
+                if (!SprayData.TryFromBytes(data, out spray))
                     return;
-                if (data2.ProtocolVersion != 0 && data2.ProtocolVersion != 1)
+                if (spray.ProtocolVersion != 0 && spray.ProtocolVersion != 1)
                 {
-                    SprayPaintPlugin.LogSource.LogWarning("[SprayPaint] unsupported spray protocol=" + data2.ProtocolVersion);
+                    SprayPaintPlugin.LogSource.LogWarning("[SprayPaint] unsupported spray protocol=" + spray.ProtocolVersion);
                     return;
                 }
                 // Remembers the last 4096 spray ids, evicting oldest first. Id 0 is never tracked,
                 // so packets without an id are never treated as repeats.
-                if (data2.UniqueId != 0)
+                if (spray.UniqueId != 0)
                 {
-                    if (s_seenSprayIds.Contains(data2.UniqueId))
+                    if (s_seenSprayIds.Contains(spray.UniqueId))
                         return;
-                    s_seenSprayIds.Add(data2.UniqueId);
-                    s_seenSprayOrder.Enqueue(data2.UniqueId);
+                    s_seenSprayIds.Add(spray.UniqueId);
+                    s_seenSprayOrder.Enqueue(spray.UniqueId);
                     while (s_seenSprayOrder.Count > 4096)
                         s_seenSprayIds.Remove(s_seenSprayOrder.Dequeue());
                 }
                 if (SprayPaintPlugin.CfgDebugLog.Value)
-                    SprayPaintPlugin.LogSource.LogInfo("[SprayPaint] remote image=" + (data2.Image ?? "<null>") + " hash=" + (data2.ImageHash ?? "<null>") + " shape=" + data2.Shape);
-                if (!string.IsNullOrEmpty(data2.Image))
-                    SprayFileTransfer.MarkSprayed(data2.Image);
-                if (!string.IsNullOrEmpty(data2.Image) && SprayFileTransfer.IsImageFile(data2.Image))
+                    SprayPaintPlugin.LogSource.LogInfo("[SprayPaint] remote image=" + (spray.Image ?? "<null>") + " hash=" + (spray.ImageHash ?? "<null>") + " shape=" + spray.Shape);
+                if (!string.IsNullOrEmpty(spray.Image))
+                    SprayFileTransfer.MarkSprayed(spray.Image);
+                if (!string.IsNullOrEmpty(spray.Image) && SprayFileTransfer.IsImageFile(spray.Image))
                 {
-                    string safe = SprayFileTransfer.SafeFileName(data2.Image);
+                    string safe = SprayFileTransfer.SafeFileName(spray.Image);
                     string local = SprayPaintPlugin.ResolveImagePath(safe);
                     // When the file is not on disk under its name, it is built from a stored copy
                     // that matches the hash before the file is counted as missing.
-                    if (string.IsNullOrEmpty(local) && !string.IsNullOrEmpty(data2.ImageHash))
+                    if (string.IsNullOrEmpty(local) && !string.IsNullOrEmpty(spray.ImageHash))
                     {
                         string error;
-                        SprayFileTransfer.MaterializeHash(data2.ImageHash, safe, out error);
+                        SprayFileTransfer.MaterializeHash(spray.ImageHash, safe, out error);
                         local = SprayPaintPlugin.ResolveImagePath(safe);
                     }
                     // A spray whose file is still missing waits in WaitingSprays, and a download
@@ -1239,19 +1239,19 @@ namespace SprayPaint
                     // a name that is not an image file, go straight to pending.
                     if (string.IsNullOrEmpty(local) || !File.Exists(local))
                     {
-                        SprayFileTransfer.NoteMissing(data2.Image, data2.ImageHash, senderId);
+                        SprayFileTransfer.NoteMissing(spray.Image, spray.ImageHash, senderId);
                         SprayPaintState.WaitingSprays.Enqueue(new SprayPaintState.WaitingSpray
                         {
-                            Data = data2,
+                            Data = spray,
                             Sender = senderId,
                             StartTime = UnityEngine.Time.unscaledTime
                         });
                         if (SprayPaintPlugin.CfgAutoDownload.Value)
-                            SprayFileTransfer.Request(data2.Image, data2.ImageHash, senderId);
+                            SprayFileTransfer.Request(spray.Image, spray.ImageHash, senderId);
                         return;
                     }
                 }
-                SprayPaintState.PendingNetwork.Enqueue(new SprayPaintState.Pending { Data = data2, Sender = senderId });
+                SprayPaintState.PendingNetwork.Enqueue(new SprayPaintState.Pending { Data = spray, Sender = senderId });
             }
             catch
             {
