@@ -1129,7 +1129,7 @@ namespace SprayPaint
                             SprayFileTransfer.MarkSprayed(localData.Image);
                         try
                         {
-                            NetworkAPI.InvokeFreeSizedEvent("SprayPaint.Place", localData.ToBytes(), SNet_ChannelType.GameNonCritical);
+                            NetworkAPI.InvokeFreeSizedEvent(SprayPaintPlugin.NetworkEvent, localData.ToBytes(), SNet_ChannelType.GameNonCritical);
                         }
                         catch (Exception ex)
                         {
@@ -1162,7 +1162,7 @@ namespace SprayPaint
                 if (string.IsNullOrEmpty(image))
                     return;
                 byte[] payload = Encoding.UTF8.GetBytes(image);
-                NetworkAPI.InvokeFreeSizedEvent("SprayPaint.RemoveImage", payload, SNet_ChannelType.GameNonCritical);
+                NetworkAPI.InvokeFreeSizedEvent(SprayPaintPlugin.RemoveImageEvent, payload, SNet_ChannelType.GameNonCritical);
             }
             catch { }
         }
