@@ -638,7 +638,7 @@ namespace SprayPaint
                 try { if (SprayPaintPlugin.CfgUploadLimitKB != null) limitKB = SprayPaintPlugin.CfgUploadLimitKB.Value; }
                 catch { }
                 bool unlimited = limitKB <= 0; // «шейпинг выкл»: упираемся в свой канал, не искусственный потолок
-                float aggregate = unlimited ? 0f : Mathf.Min(Mathf.Clamp(limitKB, UnlimitedChunksPerFrame, 2048) * 1024f, MaxTransferBytesPerSecond);
+                float aggregate = unlimited ? 0f : Mathf.Min(Mathf.Clamp(limitKB, 64, 2048) * 1024f, MaxTransferBytesPerSecond);
                 bool perPeer = SprayPaintPlugin.CfgPerPlayerUpload != null && SprayPaintPlugin.CfgPerPlayerUpload.Value;
                 // Когда шейпинг выключен, токены не ограничивают никого; общий счётчик пополняем
                 // только в активном режиме (иначе на вечной сессии он уходил бы в огромные числа).
