@@ -29,12 +29,10 @@ internal struct SprayData
         bw.Write(Color.r);    bw.Write(Color.g);    bw.Write(Color.b); bw.Write(Color.a);
         bw.Write(Size);
         // Null strings go out as length 0, which the reader turns back into "".
-        string img = Image ?? "";
-        byte[] imgBytes = Encoding.UTF8.GetBytes(img);
+        byte[] imgBytes = Encoding.UTF8.GetBytes(Image ?? "");
         bw.Write(imgBytes.Length);
         bw.Write(imgBytes);
-        string hash = ImageHash ?? "";
-        byte[] hashBytes = Encoding.UTF8.GetBytes(hash);
+        byte[] hashBytes = Encoding.UTF8.GetBytes(ImageHash ?? "");
         bw.Write(hashBytes.Length);
         bw.Write(hashBytes);
         // Shape and version are cut to one byte; values above 255 wrap.
