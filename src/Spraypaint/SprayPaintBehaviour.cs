@@ -888,14 +888,14 @@ namespace SprayPaint
 
                 // Starts at int.MaxValue, so in practice every pending remote spray is spawned in
                 // the same frame.
-                int spawned = int.MaxValue;
+                int spawnBudget = int.MaxValue;
                 SprayPaintState.Pending item;
-                while (spawned > 0 && SprayPaintState.PendingNetwork.TryDequeue(out item))
+                while (spawnBudget > 0 && SprayPaintState.PendingNetwork.TryDequeue(out item))
                 {
                     if (SprayPaintPlugin.IsRemotePlayerHidden(item.Sender))
                         continue;
                     SprayDecalFactory.Spawn(item.Data.Position, item.Data.Normal, item.Data.Color, SprayPaintPlugin.ReceivedSpraySize(item.Data.Size), item.Data.Image, null, item.Data.Shape, item.Sender);
-                    spawned--;
+                    spawnBudget--;
                 }
 
                 SprayPaintState.RemoveImageRequest removeReq;
@@ -905,20 +905,20 @@ namespace SprayPaint
                 }
                 // Drain incoming spray requests into m_waiting without spawning —
                 // the watcher below decides when each entry is ready.
-                int queuedCount = int.MaxValue;
+                int queueBudget = int.MaxValue;
                 SprayPaintState.WaitingSpray incoming;
-                while (queuedCount > 0 && SprayPaintState.WaitingSprays.TryDequeue(out incoming))
+                while (queueBudget > 0 && SprayPaintState.WaitingSprays.TryDequeue(out incoming))
                 {
                     if (SprayPaintPlugin.IsRemotePlayerHidden(incoming.Sender))
                         continue;
                     incoming.Placeholder = null;
                     m_waiting.Add(incoming);
-                    queuedCount--;
+                    queueBudget--;
                 }
-                int waitingSpawned = int.MaxValue;
+                int waitingSpawnBudget = int.MaxValue;
                 // Walks backward so RemoveAt(i) does not shift entries that have not been visited
                 // yet.
-                for (int i = m_waiting.Count - 1; i >= 0 && waitingSpawned > 0; i--)
+                for (int i = m_waiting.Count - 1; i >= 0 && waitingSpawnBudget > 0; i--)
                 {
                     SprayPaintState.WaitingSpray entry = m_waiting[i];
                     if (SprayPaintPlugin.IsRemotePlayerHidden(entry.Sender))
@@ -969,7 +969,7 @@ namespace SprayPaint
                     if (!ready)
                         continue;
                     SprayDecalFactory.Spawn(entry.Data.Position, entry.Data.Normal, entry.Data.Color, SprayPaintPlugin.ReceivedSpraySize(entry.Data.Size), safeReq, null, entry.Data.Shape, entry.Sender);
-                    waitingSpawned--;
+                    waitingSpawnBudget--;
                 }
 
                 for (int i = m_localWaiting.Count - 1; i >= 0; i--)
