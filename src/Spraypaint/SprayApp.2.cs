@@ -26,7 +26,7 @@ using Type = System.Type;
 
 using Il2CppScheduleOne;
 using Shader = UnityEngine.Shader;
-using Il2CppExceptHandler = Il2CppSystem.Exception;
+using Il2CppSystemException = Il2CppSystem.Exception;
 using Action = System.Action;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.DevUtilities;
