@@ -861,17 +861,17 @@ namespace Spraypaint
                     MelonLogger.Error("go WasCollected!");
                     continue;
                 }
-                Vector3 FromTo = camera.transform.forward;
+                Vector3 cameraForward = camera.transform.forward;
                 Vector3 targetDir = go.transform.position - camera.transform.position;
 
                 float blockDistance = targetDir.sqrMagnitude;
 
                 if (blockDistance < Mathf.Pow(MAX_RANGE, 2f))
                 {
-                    if (Vector3.Dot(FromTo, go.transform.forward) > -0.1f)
+                    if (Vector3.Dot(cameraForward, go.transform.forward) > -0.1f)
                     {
                         targetDir.Normalize();
-                        float dot = Vector3.Dot(FromTo, targetDir);
+                        float dot = Vector3.Dot(cameraForward, targetDir);
 
                         if (best < dot)
                         {
