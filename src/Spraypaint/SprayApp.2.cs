@@ -757,10 +757,10 @@ namespace Spraypaint
                         }
                     }
 
-                    float FullMovementClip = cutoffDistance * 0.9f;
+                    float projectionDepth = cutoffDistance * 0.9f;
 
-                    projector.size = new Vector3(projector.size.x, projector.size.y, FullMovementClip + bias);
-                    goSprayPreview.transform.position = surfacePoint + (projectionInNormal * ((1.0f - FullMovementClip) * 0.5f + bias * 0.5f));
+                    projector.size = new Vector3(projector.size.x, projector.size.y, projectionDepth + bias);
+                    goSprayPreview.transform.position = surfacePoint + (projectionInNormal * ((1.0f - projectionDepth) * 0.5f + bias * 0.5f));
                 }
 
                 // Adjust spray scale using the scroll wheel
