@@ -167,8 +167,7 @@ namespace Spraypaint
     {
         public static void LoadString(string contents)
         {
-            var loadData = SimpleJson.FromJson<List<SpraySaveData>>(contents);
-            SprayApp.LoadSaveData(loadData);
+            SprayApp.LoadSaveData(SimpleJson.FromJson<List<SpraySaveData>>(contents));
         }
 
         public static string GetSaveString()
