@@ -162,8 +162,7 @@ namespace Spraypaint
 
             // Title heading:
             {
-                var header = container.Find("Topbar").Find("Title");
-                txtHeading = header.GetComponent<Text>();
+                txtHeading = container.Find("Topbar").Find("Title").GetComponent<Text>();
                 txtHeading.text = "Sprays";
             }
 
@@ -671,8 +670,7 @@ namespace Spraypaint
                     targetOrient * rollOrientation,
                     0.95f);
 
-                Vector3 sprayPosition = hit.point + hit.normal * bias;
-                goSprayPreview.transform.position = sprayPosition;
+                goSprayPreview.transform.position = hit.point + hit.normal * bias;
                 goSprayPreview.transform.rotation = this.sprayOrient;
 
                 var projector = goSprayPreview.GetComponent<DecalProjector>();
@@ -734,8 +732,7 @@ namespace Spraypaint
                     float cutoffDistance;
                     if (hits.Length >= 2)
                     {
-                        float surfaceDist = hits[0].distance;
-                        cutoffDistance = Mathf.Max(hits[1].distance - surfaceDist, 0.1f);
+                        cutoffDistance = Mathf.Max(hits[1].distance - hits[0].distance, 0.1f);
                     }
                     else
                     {
