@@ -13,7 +13,7 @@ namespace SprayPaint
     /// Minimal GIF87a/GIF89a decoder for SprayPaint.
     /// Decoding and atlas baking run off the main thread; Texture2D upload stays on main.
     /// </summary>
-    internal static class GifDecoder
+    internal static partial class GifDecoder
     {
         private static readonly Dictionary<string, GifFrame[]> s_cache = new Dictionary<string, GifFrame[]>();
         private static readonly Dictionary<string, Texture2D> s_previewCache = new Dictionary<string, Texture2D>();
